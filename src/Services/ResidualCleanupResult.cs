@@ -1,0 +1,12 @@
+/*
+ * Carries one run's tallies as an immutable, value-compared record.
+ */
+using System.Buffers;
+using Microsoft.Win32;
+
+namespace LanveZa.BridaLio.Services;
+
+/// <summary>
+/// Bytes is long, so counts above int.MaxValue still fit.
+/// </summary>
+public sealed record ResidualCleanupResult(int Removed, int Failed, long Bytes);

@@ -1,0 +1,42 @@
+/*
+ * A frameless, topmost overlay near the top-right of the work area that shows one telemetry
+ * snapshot as three text lines. Each Update call rewrites all three lines.
+ */
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using LanveZa.BridaLio.Services;
+
+namespace LanveZa.BridaLio.Views;
+
+public partial class OverlayWindow : Window
+{
+    [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+    [DllImport("user32.dll")] private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int value);
+
+    public OverlayWindow()
+    {
+        InitializeComponent();
+        // Places the window 22 units in from the right and top edges of the work area, using its
+        // fixed width.
+        Left = SystemParameters.WorkArea.Right - Width - 22;
+        Top = SystemParameters.WorkArea.Top + 22;
+        // The window handle exists only once SourceInitialized fires; the style word is read, and
+        // three flag bits are ORed in while the existing ones are kept.
+        SourceInitialized += (_, _) =>
+        {
+            var handle = new WindowInteropHelper(this).Handle;
+            var styles = GetWindowLong(handle, -20);
+            SetWindowLong(handle, -20, styles | 0x00000020 | 0x00000080 | 0x08000000);
+        };
+    }
+
+    public void Update(TelemetrySnapshot s)
+    {
+        PrimaryText.Text = $"CPU {s.CpuLoad:0}%  •  GPU {s.GpuLoad:0}%  •  RAM {s.MemoryLoad:0}%";
+        // A temperature of zero or below is shown as N/D.
+        SecondaryText.Text = $"CPU {(s.CpuTemperature > 0 ? $"{s.CpuTemperature:0} °C" : "N/D")}  {s.CpuClock:0} MHz\nGPU {(s.GpuTemperature > 0 ? $"{s.GpuTemperature:0} °C" : "N/D")}  {s.GpuClock:0} MHz  •  ↓ {s.DownloadMbps:0.0} Mbps";
+        FrameText.Text = "FPS / frametime: N/D · proveedor compatible requerido";
+    }
+}
