@@ -1,0 +1,52 @@
+/*
+ * The start of the program. It loads the settings, writes unhandled exceptions to crash.log in
+ * the app's AppData folder while CrashReports is on, creates the shared services once, starts
+ * telemetry and opens MainWindow. The app runs until MainWindow exits it, since closing the window
+ * may only hide it in the notification area.
+ */
+using System.Windows;
+using LanveZa.BridaLio.Services;
+
+namespace LanveZa.BridaLio;
+
+public partial class App : Application
+{
+    private AppSettingsService? settings;
+    private TelemetryService? telemetry;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        settings = new AppSettingsService();
+        DispatcherUnhandledException += (_, args) => WriteCrashLog(args.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => WriteCrashLog(args.ExceptionObject as Exception);
+        TaskScheduler.UnobservedTaskException += (_, args) => WriteCrashLog(args.Exception);
+
+        telemetry = new TelemetryService(settings.Current);
+        telemetry.Start();
+        var overlay = new OverlayService(telemetry, settings);
+        MainWindow = new MainWindow(settings, telemetry, overlay);
+        MainWindow.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        telemetry?.Dispose();
+        base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Appends the exception with its time; a log that cannot be written is skipped.
+    /// </summary>
+    private void WriteCrashLog(Exception? exception)
+    {
+        if (exception is null || settings?.Current.CrashReports != true) return;
+        try
+        {
+            var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanveZa", "BridaLio");
+            Directory.CreateDirectory(directory);
+            File.AppendAllText(Path.Combine(directory, "crash.log"), $"[{DateTimeOffset.Now:u}] {exception}{Environment.NewLine}{Environment.NewLine}");
+        }
+        catch { }
+    }
+}

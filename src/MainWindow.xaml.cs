@@ -1,0 +1,134 @@
+/*
+ * The shell. It builds each page the first time it is shown, with the shared services it takes,
+ * and keeps it for later visits; pages are keyed as the views call navigate(key) and as LastPage
+ * stores it. The status line shows what the pages report. A language switch translates the window
+ * and asks the built pages to refresh their texts. With MinimizeToTray on, the close button only
+ * hides the window in the notification area, whose menu reopens it or exits the program; while the
+ * window is hidden or minimized, telemetry runs in background mode.
+ */
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using LanveZa.BridaLio.Services;
+using LanveZa.BridaLio.Views;
+using Forms = System.Windows.Forms;
+
+namespace LanveZa.BridaLio;
+
+public partial class MainWindow : Window
+{
+    private readonly AppSettingsService settings;
+    private readonly TelemetryService telemetry;
+    private readonly Dictionary<string, Func<UserControl>> pages;
+    private readonly Dictionary<string, UserControl> created = new();
+    private readonly Forms.NotifyIcon tray;
+    private readonly Forms.ToolStripMenuItem openItem;
+    private readonly Forms.ToolStripMenuItem exitItem;
+    /// <summary>
+    /// Set by the tray's exit item, so the next close ends the program instead of hiding it.
+    /// </summary>
+    private bool exiting;
+
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay)
+    {
+        InitializeComponent();
+        MonochromeTheme.Apply(this);
+        this.settings = settings;
+        this.telemetry = telemetry;
+        pages = new()
+        {
+            ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
+            ["monitor"] = () => new MonitorView(telemetry),
+            ["about"] = () => new AboutView(settings, overlay, Status),
+        };
+
+        openItem = new Forms.ToolStripMenuItem("Open DALNELIO", null, (_, _) => ShowFromTray());
+        exitItem = new Forms.ToolStripMenuItem("Exit", null, (_, _) => { exiting = true; Close(); });
+        var menu = new Forms.ContextMenuStrip();
+        menu.Items.Add(openItem);
+        menu.Items.Add(exitItem);
+        tray = new Forms.NotifyIcon
+        {
+            Icon = Environment.ProcessPath is { } path ? System.Drawing.Icon.ExtractAssociatedIcon(path) : System.Drawing.SystemIcons.Application,
+            Text = "DALNELIO Optimizer",
+            ContextMenuStrip = menu,
+            Visible = true
+        };
+        tray.DoubleClick += (_, _) => ShowFromTray();
+
+        StateChanged += (_, _) => UpdateBackgroundMode();
+        IsVisibleChanged += (_, _) => UpdateBackgroundMode();
+        ApplyLanguage(settings.Current.Language);
+        Navigate(settings.Current.RestoreLastPage ? settings.Current.LastPage : "dashboard");
+    }
+
+    private void Status(string text) => StatusText.Text = text;
+
+    /// <summary>
+    /// An unknown key shows the dashboard. The page is translated as it is shown, since pages that
+    /// were off screen missed the last language walk.
+    /// </summary>
+    private void Navigate(string key)
+    {
+        if (!pages.ContainsKey(key)) key = "dashboard";
+        if (!created.TryGetValue(key, out var view))
+        {
+            view = pages[key]();
+            created[key] = view;
+        }
+        PageHost.Content = view;
+        LocalizationService.Apply(view, LocalizationService.CurrentLanguage);
+        foreach (var button in Navigation.Children.OfType<Button>())
+            button.FontWeight = Equals(button.Tag, key) ? FontWeights.Bold : FontWeights.Normal;
+        if (settings.Current.LastPage == key) return;
+        settings.Current.LastPage = key;
+        settings.Save();
+    }
+
+    private void Navigate_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: string key }) Navigate(key);
+    }
+
+    private void ApplyLanguage(string language)
+    {
+        LocalizationService.Apply(this, language);
+        foreach (var view in created.Values)
+        {
+            if (view is IRefreshable refreshable) refreshable.Refresh();
+            if (view is AboutView about) about.RefreshLanguage();
+            if (view is DashboardView dashboard) dashboard.RefreshGreeting();
+        }
+        openItem.Text = LocalizationService.IsSpanish ? "Abrir DALNELIO" : "Open DALNELIO";
+        exitItem.Text = LocalizationService.IsSpanish ? "Salir" : "Exit";
+    }
+
+    private void ShowFromTray()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
+    }
+
+    private void UpdateBackgroundMode() =>
+        telemetry.SetBackgroundMode(!IsVisible || WindowState == WindowState.Minimized);
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (!exiting && settings.Current.MinimizeToTray)
+        {
+            e.Cancel = true;
+            Hide();
+            return;
+        }
+        base.OnClosing(e);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        foreach (var view in created.Values.OfType<IDisposable>()) view.Dispose();
+        tray.Dispose();
+        base.OnClosed(e);
+        Application.Current.Shutdown();
+    }
+}
