@@ -1,11 +1,11 @@
 /*
  * Measures the connection for the Network page. Twelve ICMP samples to the first reference host
  * give ping, jitter and loss; one ping to each reference DNS resolver picks the fastest; then the
- * default gateway is pinged, a TCP connection to the fastest resolver is timed, and a DNS query
- * sent straight to that resolver is timed. The reference hosts default to the public resolvers the
- * page names and are read from DALNELIO_REFERENCE_HOSTS (addresses separated by commas); the
- * gateway found on the adapters can be replaced by DALNELIO_GATEWAY. Both let a run stay on this
- * machine. Anything that does not answer is reported as null rather than as a number.
+ * default gateway is pinged, a TCP connection to the fastest resolver's HTTPS port is timed, and a
+ * DNS query sent straight to that resolver is timed. The reference hosts default to the public
+ * resolvers the page names and are read from DALNELIO_REFERENCE_HOSTS (addresses separated by
+ * commas); the gateway found on the adapters can be replaced by DALNELIO_GATEWAY. Both let a run
+ * stay on this machine. Anything that does not answer is reported as null rather than as a number.
  */
 using System.Diagnostics;
 using System.Net.NetworkInformation;
@@ -68,7 +68,7 @@ public static class NetworkDiagnosticsService
         // With no resolver answering ICMP, the TCP and lookup checks still try the first one.
         var resolver = fastest ?? hosts[0];
         return new(samples, ping, jitter, loss, fastest is null ? "—" : ResolverName(fastest), dnsPing,
-            gatewayPing, await TcpConnectAsync(resolver), await LookupAsync(resolver));
+            gatewayPing, await TcpConnectAsync(resolver, 443), await LookupAsync(resolver));
     }
 
     private static string[] ReferenceHosts()
@@ -105,7 +105,7 @@ public static class NetworkDiagnosticsService
     /// <summary>
     /// The ICMP round trip in milliseconds, or null when no reply came within the timeout.
     /// </summary>
-    private static async Task<double?> PingAsync(string host)
+    internal static async Task<double?> PingAsync(string host)
     {
         try
         {
@@ -117,17 +117,17 @@ public static class NetworkDiagnosticsService
     }
 
     /// <summary>
-    /// The time to open a TCP connection to the host's HTTPS port, or null when it is refused or
-    /// times out.
+    /// The time to open a TCP connection to the host's port, or null when it is refused or times
+    /// out.
     /// </summary>
-    private static async Task<double?> TcpConnectAsync(string host)
+    internal static async Task<double?> TcpConnectAsync(string host, int port)
     {
         try
         {
             using var client = new TcpClient();
             using var timeout = new CancellationTokenSource(TimeoutMs * 2);
             var watch = Stopwatch.StartNew();
-            await client.ConnectAsync(host, 443, timeout.Token);
+            await client.ConnectAsync(host, port, timeout.Token);
             return watch.Elapsed.TotalMilliseconds;
         }
         catch (Exception ex) when (ex is SocketException or OperationCanceledException) { return null; }
