@@ -28,6 +28,10 @@ public partial class MainWindow : Window
     /// Set by the tray's exit item, so the next close ends the program instead of hiding it.
     /// </summary>
     private bool exiting;
+    /// <summary>
+    /// Mirrors !IsVisible for the telemetry thread, which may not read the window's properties.
+    /// </summary>
+    private volatile bool hidden;
 
     public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay)
     {
@@ -39,6 +43,8 @@ public partial class MainWindow : Window
         {
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
             ["monitor"] = () => new MonitorView(telemetry),
+            ["devices"] = () => new DevicesView(Status),
+            ["tools"] = () => new ToolsView(Status),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
@@ -58,6 +64,8 @@ public partial class MainWindow : Window
 
         StateChanged += (_, _) => UpdateBackgroundMode();
         IsVisibleChanged += (_, _) => UpdateBackgroundMode();
+        IsVisibleChanged += (_, _) => hidden = !IsVisible;
+        telemetry.Updated += CareForMemory;
         ApplyLanguage(settings.Current.Language);
         Navigate(settings.Current.RestoreLastPage ? settings.Current.LastPage : "dashboard");
     }
@@ -112,6 +120,16 @@ public partial class MainWindow : Window
 
     private void UpdateBackgroundMode() =>
         telemetry.SetBackgroundMode(!IsVisible || WindowState == WindowState.Minimized);
+
+    /// <summary>
+    /// Runs on telemetry's thread once per sample, so the trim comes at most once per telemetry
+    /// interval, and only while the window is hidden and system memory load is at the threshold.
+    /// </summary>
+    private void CareForMemory(object? sender, TelemetrySnapshot snapshot)
+    {
+        if (hidden && settings.Current.BackgroundMemoryCare && snapshot.MemoryLoad >= settings.Current.MemoryCareThresholdPercent)
+            PerformanceTuningService.TrimDalnelioWorkingSet();
+    }
 
     protected override void OnClosing(CancelEventArgs e)
     {
