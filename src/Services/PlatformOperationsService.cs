@@ -8,7 +8,6 @@
 using System;
 using System.Linq;
 using System.Management;
-using LanveZa.BridaLio.Models;
 
 namespace LanveZa.BridaLio.Services {
  public sealed record HardwareAlert(string Spanish,string English);
