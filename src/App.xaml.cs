@@ -1,8 +1,8 @@
 /*
  * The start of the program. It loads the settings, writes unhandled exceptions to crash.log in
  * the app's AppData folder while CrashReports is on, creates the shared services once, starts
- * telemetry and opens MainWindow. The app runs until MainWindow exits it, since closing the window
- * may only hide it in the notification area.
+ * telemetry, whose readings also feed the hardware alerts, and opens MainWindow. The app runs
+ * until MainWindow exits it, since closing the window may only hide it in the notification area.
  */
 using System.Windows;
 using LanveZa.BridaLio.Services;
@@ -23,9 +23,12 @@ public partial class App : Application
         TaskScheduler.UnobservedTaskException += (_, args) => WriteCrashLog(args.Exception);
 
         telemetry = new TelemetryService(settings.Current);
+        var alerts = new HardwareAlertService(settings);
+        telemetry.Updated += (_, snapshot) => alerts.Observe(snapshot);
         telemetry.Start();
         var overlay = new OverlayService(telemetry, settings);
-        MainWindow = new MainWindow(settings, telemetry, overlay);
+        var rollback = new RollbackService();
+        MainWindow = new MainWindow(settings, telemetry, overlay, rollback, alerts);
         MainWindow.Show();
     }
 

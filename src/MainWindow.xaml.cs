@@ -4,7 +4,8 @@
  * stores it. The status line shows what the pages report. A language switch translates the window
  * and asks the built pages to refresh their texts. With MinimizeToTray on, the close button only
  * hides the window in the notification area, whose menu reopens it or exits the program; while the
- * window is hidden or minimized, telemetry runs in background mode.
+ * window is hidden or minimized, telemetry runs in background mode. Hardware alerts appear as
+ * balloons from the notification-area icon, in the current language.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -29,7 +30,7 @@ public partial class MainWindow : Window
     /// </summary>
     private bool exiting;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -38,7 +39,10 @@ public partial class MainWindow : Window
         pages = new()
         {
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
+            ["optimizer"] = () => new OptimizerView(rollback, Status, Navigate, settings),
             ["monitor"] = () => new MonitorView(telemetry),
+            ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
+            ["rollback"] = () => new RollbackView(rollback, Status),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
@@ -55,6 +59,9 @@ public partial class MainWindow : Window
             Visible = true
         };
         tray.DoubleClick += (_, _) => ShowFromTray();
+        // Alerts come from the telemetry thread; the balloon is shown from the UI thread.
+        alerts.AlertRaised += (_, alert) => Dispatcher.BeginInvoke(() =>
+            tray.ShowBalloonTip(5000, "DALNELIO Optimizer", LocalizationService.IsSpanish ? alert.Spanish : alert.English, Forms.ToolTipIcon.Warning));
 
         StateChanged += (_, _) => UpdateBackgroundMode();
         IsVisibleChanged += (_, _) => UpdateBackgroundMode();

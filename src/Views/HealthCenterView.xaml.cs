@@ -158,7 +158,7 @@ public partial class HealthCenterView : UserControl, IRefreshable, IDisposable
         try
         {
             // A Progress<int> created on the UI thread posts each report back to that thread, so
-            // setting the bar (range 0–100) is done there.
+            // setting the bar (range 0–30, one step per sample) is done there.
             var progress = new Progress<int>(value => StabilityProgress.Value = value);
             stability = await health.MonitorAsync(telemetry, 30, progress, stabilityCancellation.Token);
             StabilityText.Text = $"CPU {stability.AverageCpu:0}% avg / {stability.PeakCpu:0}% peak · GPU {stability.AverageGpu:0}% avg / {stability.PeakGpu:0}% peak · RAM {stability.PeakMemory:0}% peak. {T(stability.Conclusion)}";
