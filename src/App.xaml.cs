@@ -13,6 +13,7 @@ public partial class App : Application
 {
     private AppSettingsService? settings;
     private TelemetryService? telemetry;
+    private WallpaperService? wallpapers;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -25,13 +26,16 @@ public partial class App : Application
         telemetry = new TelemetryService(settings.Current);
         telemetry.Start();
         var overlay = new OverlayService(telemetry, settings);
-        MainWindow = new MainWindow(settings, telemetry, overlay);
+        wallpapers = new WallpaperService(settings);
+        MainWindow = new MainWindow(settings, telemetry, overlay, wallpapers);
         MainWindow.Show();
+        wallpapers.RestoreAnimated();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         telemetry?.Dispose();
+        wallpapers?.StopAnimated(false);
         base.OnExit(e);
     }
 

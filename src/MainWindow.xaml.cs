@@ -29,7 +29,7 @@ public partial class MainWindow : Window
     /// </summary>
     private bool exiting;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, WallpaperService wallpapers)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -39,6 +39,8 @@ public partial class MainWindow : Window
         {
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
             ["monitor"] = () => new MonitorView(telemetry),
+            ["apps"] = () => new AppsView(Status),
+            ["wallpapers"] = () => new WallpapersView(wallpapers, settings, Status),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
