@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     /// </summary>
     private volatile bool hidden;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, WallpaperService wallpapers)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -48,6 +48,8 @@ public partial class MainWindow : Window
             ["devices"] = () => new DevicesView(Status),
             ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
             ["tools"] = () => new ToolsView(Status),
+            ["apps"] = () => new AppsView(Status),
+            ["wallpapers"] = () => new WallpapersView(wallpapers, settings, Status),
             ["rollback"] = () => new RollbackView(rollback, Status),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
