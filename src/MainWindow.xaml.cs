@@ -39,6 +39,7 @@ public partial class MainWindow : Window
         {
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
             ["monitor"] = () => new MonitorView(telemetry),
+            ["launcher"] = () => new GameLauncherView(Status),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
