@@ -4,7 +4,8 @@
  * stores it. The status line shows what the pages report. A language switch translates the window
  * and asks the built pages to refresh their texts. With MinimizeToTray on, the close button only
  * hides the window in the notification area, whose menu reopens it or exits the program; while the
- * window is hidden or minimized, telemetry runs in background mode.
+ * window is hidden or minimized, telemetry runs in background mode. Hardware alerts appear as
+ * balloons from the notification-area icon, in the current language.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -33,7 +34,7 @@ public partial class MainWindow : Window
     /// </summary>
     private volatile bool hidden;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, WallpaperService wallpapers)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -42,10 +43,15 @@ public partial class MainWindow : Window
         pages = new()
         {
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
+            ["optimizer"] = () => new OptimizerView(rollback, Status, Navigate, settings),
             ["monitor"] = () => new MonitorView(telemetry),
             ["launcher"] = () => new GameLauncherView(Status),
             ["devices"] = () => new DevicesView(Status),
+            ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
             ["tools"] = () => new ToolsView(Status),
+            ["apps"] = () => new AppsView(Status),
+            ["wallpapers"] = () => new WallpapersView(wallpapers, settings, Status),
+            ["rollback"] = () => new RollbackView(rollback, Status),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
@@ -62,6 +68,9 @@ public partial class MainWindow : Window
             Visible = true
         };
         tray.DoubleClick += (_, _) => ShowFromTray();
+        // Alerts come from the telemetry thread; the balloon is shown from the UI thread.
+        alerts.AlertRaised += (_, alert) => Dispatcher.BeginInvoke(() =>
+            tray.ShowBalloonTip(5000, "DALNELIO Optimizer", LocalizationService.IsSpanish ? alert.Spanish : alert.English, Forms.ToolTipIcon.Warning));
 
         StateChanged += (_, _) => UpdateBackgroundMode();
         IsVisibleChanged += (_, _) => UpdateBackgroundMode();
