@@ -45,6 +45,7 @@ public partial class MainWindow : Window
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
             ["optimizer"] = () => new OptimizerView(rollback, Status, Navigate, settings),
             ["monitor"] = () => new MonitorView(telemetry),
+            ["game"] = () => new GameModeView(rollback, settings, Status),
             ["launcher"] = () => new GameLauncherView(Status),
             ["devices"] = () => new DevicesView(Status),
             ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
