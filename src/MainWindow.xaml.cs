@@ -47,6 +47,7 @@ public partial class MainWindow : Window
             ["monitor"] = () => new MonitorView(telemetry),
             ["game"] = () => new GameModeView(rollback, settings, Status),
             ["launcher"] = () => new GameLauncherView(Status),
+            ["network"] = () => new NetworkView(Status, rollback),
             ["devices"] = () => new DevicesView(Status),
             ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
             ["tools"] = () => new ToolsView(Status),

@@ -564,20 +564,8 @@ public sealed class GameLibraryService
             }
             foreach (Process process in processes)
             {
-                IntPtr handle = OpenProcess(ProcessQueryLimitedInformation, false, process.Id);
-                if (handle == IntPtr.Zero)
-                    continue;
-                try
-                {
-                    var path = new StringBuilder(1024);
-                    int size = path.Capacity;
-                    if (QueryFullProcessImageName(handle, 0, path, ref size))
-                        paths.Add(path.ToString(0, size));
-                }
-                finally
-                {
-                    CloseHandle(handle);
-                }
+                if (ImagePath(process.Id) is { } path)
+                    paths.Add(path);
             }
         }
         catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
@@ -590,6 +578,54 @@ public sealed class GameLibraryService
                 process.Dispose();
         }
         return (names, paths);
+    }
+
+    /// <summary>
+    /// The full path of a process's image, read with limited query rights; null when Windows
+    /// refuses it.
+    /// </summary>
+    private static string? ImagePath(int processId)
+    {
+        IntPtr handle = OpenProcess(ProcessQueryLimitedInformation, false, processId);
+        if (handle == IntPtr.Zero)
+            return null;
+        try
+        {
+            var path = new StringBuilder(1024);
+            int size = path.Capacity;
+            return QueryFullProcessImageName(handle, 0, path, ref size) ? path.ToString(0, size) : null;
+        }
+        finally
+        {
+            CloseHandle(handle);
+        }
+    }
+
+    /// <summary>
+    /// The IDs of the running processes by which IsRunning counts the game as running, each judged
+    /// by its own name and image path.
+    /// </summary>
+    public static IReadOnlyList<int> RunningProcessIds(GameRecord game)
+    {
+        var ids = new List<int>();
+        Process[] processes = Process.GetProcesses();
+        foreach (Process process in processes)
+        {
+            try
+            {
+                string? path = null;
+                try { path = ImagePath(process.Id); }
+                catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException) { }
+                if (IsRunning(game, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { process.ProcessName }, path is null ? [] : [path]))
+                    ids.Add(process.Id);
+            }
+            catch (InvalidOperationException) { }
+            finally
+            {
+                process.Dispose();
+            }
+        }
+        return ids;
     }
 
     /// <summary>
