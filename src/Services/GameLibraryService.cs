@@ -3,9 +3,10 @@
  * libraries (libraryfolders.vdf and appmanifest_*.acf), Epic Games manifests, Riot Client
  * metadata, game entries of the uninstall registry and launcher shortcuts (.url) on the desktop
  * and in the Start menu, adds the games picked by hand, merges duplicates, applies executable
- * overrides, drops hidden games and marks those whose process is running. Manual games, hidden
- * games and overrides are kept in game-library.json in the app's AppData folder. Launch starts a
- * game through its launcher URI, its launcher client or its executable.
+ * overrides, drops hidden games and marks those whose process is running (RunningProcessIds names
+ * those processes by the same rule). Manual games, hidden games and overrides are kept in
+ * game-library.json in the app's AppData folder. Launch starts a game through its launcher URI,
+ * its launcher client or its executable.
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
