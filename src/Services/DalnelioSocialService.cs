@@ -130,8 +130,8 @@ public sealed class DalnelioSocialService
         // fields stay in place.
         await SendAsync(HttpMethod.Patch, DocumentUrl($"friend_requests/{request.Id}") + "?updateMask.fieldPaths=status&updateMask.fieldPaths=acceptedAt", body, session.IdToken, token);
     }
-    private string DocumentUrl(string path) => $"https://firestore.googleapis.com/v1/projects/{config.ProjectId}/databases/(default)/documents/{path}";
-    private string RunQueryUrl() => $"https://firestore.googleapis.com/v1/projects/{config.ProjectId}/databases/(default)/documents:runQuery";
+    private string DocumentUrl(string path) => $"{FirebaseEndpoints.Firestore}/v1/projects/{config.ProjectId}/databases/(default)/documents/{path}";
+    private string RunQueryUrl() => $"{FirebaseEndpoints.Firestore}/v1/projects/{config.ProjectId}/databases/(default)/documents:runQuery";
     private static object S(string value) => new { stringValue = value };
     private static object B(bool value) => new { booleanValue = value };
     /// <summary>

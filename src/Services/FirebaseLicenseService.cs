@@ -207,7 +207,7 @@ public sealed class FirebaseLicenseService
     private async Task<JsonDocument?> GetDocumentAsync(string path, string idToken, CancellationToken cancellationToken, bool allowMissing)
     {
         EnsureConfigured();
-        using var request = new HttpRequestMessage(HttpMethod.Get, $"https://firestore.googleapis.com/v1/projects/{config!.ProjectId}/databases/(default)/documents/{path}");
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"{FirebaseEndpoints.Firestore}/v1/projects/{config!.ProjectId}/databases/(default)/documents/{path}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
         using HttpResponseMessage response = await Client.SendAsync(request, cancellationToken);
         if (allowMissing && response.StatusCode == HttpStatusCode.NotFound)
@@ -224,7 +224,7 @@ public sealed class FirebaseLicenseService
 
     private async Task SendCommitAsync(object payload, string idToken, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, $"https://firestore.googleapis.com/v1/projects/{config!.ProjectId}/databases/(default)/documents:commit")
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"{FirebaseEndpoints.Firestore}/v1/projects/{config!.ProjectId}/databases/(default)/documents:commit")
         {
             Content = new StringContent(JsonSerializer.Serialize(payload, JsonOptions), Encoding.UTF8, "application/json")
         };
