@@ -1,7 +1,9 @@
 /*
  * The start of the program. It loads the settings, writes unhandled exceptions to crash.log in
  * the app's AppData folder while CrashReports is on, creates the shared services once, starts
- * telemetry, whose readings also feed the hardware alerts, and opens MainWindow. The app runs
+ * telemetry, whose readings also feed the hardware alerts, and opens MainWindow. Every start first
+ * passes the licence gate, OnboardingWindow, which closes by itself for a returning user whose
+ * licence is active; when it returns anything but true the program ends there. The app runs
  * until MainWindow exits it, since closing the window may only hide it in the notification area.
  */
 using System.Windows;
@@ -22,13 +24,20 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += (_, args) => WriteCrashLog(args.ExceptionObject as Exception);
         TaskScheduler.UnobservedTaskException += (_, args) => WriteCrashLog(args.Exception);
 
+        var authentication = new FirebaseAuthService();
+        if (new OnboardingWindow(settings, authentication).ShowDialog() != true)
+        {
+            Shutdown();
+            return;
+        }
+
         telemetry = new TelemetryService(settings.Current);
         var alerts = new HardwareAlertService(settings);
         telemetry.Updated += (_, snapshot) => alerts.Observe(snapshot);
         telemetry.Start();
         var overlay = new OverlayService(telemetry, settings);
         var rollback = new RollbackService();
-        MainWindow = new MainWindow(settings, telemetry, overlay, rollback, alerts);
+        MainWindow = new MainWindow(settings, telemetry, overlay, rollback, alerts, authentication);
         MainWindow.Show();
     }
 

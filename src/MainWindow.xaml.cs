@@ -5,7 +5,8 @@
  * and asks the built pages to refresh their texts. With MinimizeToTray on, the close button only
  * hides the window in the notification area, whose menu reopens it or exits the program; while the
  * window is hidden or minimized, telemetry runs in background mode. Hardware alerts appear as
- * balloons from the notification-area icon, in the current language.
+ * balloons from the notification-area icon, in the current language. The settings page's update
+ * check runs here and opens UpdateWindow when a newer version is published.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
     /// </summary>
     private volatile bool hidden;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, FirebaseAuthService authentication)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -47,8 +48,11 @@ public partial class MainWindow : Window
             ["monitor"] = () => new MonitorView(telemetry),
             ["devices"] = () => new DevicesView(Status),
             ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
+            ["assistant"] = () => new AssistantView(telemetry, Status, authentication),
             ["tools"] = () => new ToolsView(Status),
             ["rollback"] = () => new RollbackView(rollback, Status),
+            ["community"] = () => new CommunityView(settings, authentication, Status),
+            ["settings"] = () => new SettingsView(settings, authentication, Status, ApplyLanguage, CheckForUpdatesAsync),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
@@ -116,6 +120,33 @@ public partial class MainWindow : Window
         }
         openItem.Text = LocalizationService.IsSpanish ? "Abrir DALNELIO" : "Open DALNELIO";
         exitItem.Text = LocalizationService.IsSpanish ? "Salir" : "Exit";
+    }
+
+    /// <summary>
+    /// SettingsView's update check: a newer published version opens UpdateWindow; otherwise, or
+    /// when the manifest cannot be had, the status line says so.
+    /// </summary>
+    private async Task CheckForUpdatesAsync()
+    {
+        bool spanish = LocalizationService.IsSpanish;
+        Status(spanish ? "Buscando actualizaciones…" : "Checking for updates…");
+        UpdateManifest? manifest;
+        try
+        {
+            manifest = await new UpdateService().CheckAsync();
+        }
+        catch (Exception)
+        {
+            Status(spanish ? "No se pudo comprobar si hay actualizaciones" : "Updates could not be checked right now");
+            return;
+        }
+        if (manifest == null)
+        {
+            Status(spanish ? "DALNELIO está actualizado" : "DALNELIO is up to date");
+            return;
+        }
+        Status(spanish ? $"Versión {manifest.Version} disponible" : $"Version {manifest.Version} is available");
+        new UpdateWindow(manifest, spanish) { Owner = this }.ShowDialog();
     }
 
     private void ShowFromTray()
