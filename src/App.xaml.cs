@@ -15,6 +15,7 @@ public partial class App : Application
 {
     private AppSettingsService? settings;
     private TelemetryService? telemetry;
+    private WallpaperService? wallpapers;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -37,13 +38,16 @@ public partial class App : Application
         telemetry.Start();
         var overlay = new OverlayService(telemetry, settings);
         var rollback = new RollbackService();
-        MainWindow = new MainWindow(settings, telemetry, overlay, rollback, alerts, authentication);
+        wallpapers = new WallpaperService(settings);
+        MainWindow = new MainWindow(settings, telemetry, overlay, rollback, alerts, wallpapers, authentication);
         MainWindow.Show();
+        wallpapers.RestoreAnimated();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         telemetry?.Dispose();
+        wallpapers?.StopAnimated(false);
         base.OnExit(e);
     }
 

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     /// </summary>
     private volatile bool hidden;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, FirebaseAuthService authentication)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, WallpaperService wallpapers, FirebaseAuthService authentication)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -46,10 +46,14 @@ public partial class MainWindow : Window
             ["dashboard"] = () => new DashboardView(telemetry, Status, settings, Navigate),
             ["optimizer"] = () => new OptimizerView(rollback, Status, Navigate, settings),
             ["monitor"] = () => new MonitorView(telemetry),
+            ["game"] = () => new GameModeView(rollback, settings, Status),
+            ["launcher"] = () => new GameLauncherView(Status),
             ["devices"] = () => new DevicesView(Status),
             ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
             ["assistant"] = () => new AssistantView(telemetry, Status, authentication),
             ["tools"] = () => new ToolsView(Status),
+            ["apps"] = () => new AppsView(Status),
+            ["wallpapers"] = () => new WallpapersView(wallpapers, settings, Status),
             ["rollback"] = () => new RollbackView(rollback, Status),
             ["community"] = () => new CommunityView(settings, authentication, Status),
             ["settings"] = () => new SettingsView(settings, authentication, Status, ApplyLanguage, CheckForUpdatesAsync),
