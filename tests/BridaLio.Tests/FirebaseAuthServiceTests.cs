@@ -77,6 +77,7 @@ public sealed class FirebaseAuthServiceTests : IDisposable
         Assert.False(auth.IsConfigured);
         Assert.Equal("NOT_CONFIGURED", signIn.Code);
         Assert.Equal("NOT_CONFIGURED", licence.Code);
+        Assert.Throws<InvalidOperationException>(() => new DalnelioSocialService(auth));
         Assert.Equal(requests, online.Server.RequestCount);
     }
 }
