@@ -88,8 +88,9 @@ public partial class MainWindow : Window
     private void Status(string text) => StatusText.Text = text;
 
     /// <summary>
-    /// An unknown key shows the dashboard. The page is translated as it is shown, since pages that
-    /// were off screen missed the last language walk.
+    /// An unknown key shows the dashboard. A page is translated once when it is built; a language
+    /// walk writes every text back from its first original, so walking it again on each visit
+    /// would wipe what the page has shown since.
     /// </summary>
     private void Navigate(string key)
     {
@@ -98,9 +99,9 @@ public partial class MainWindow : Window
         {
             view = pages[key]();
             created[key] = view;
+            LocalizationService.Apply(view, LocalizationService.CurrentLanguage);
         }
         PageHost.Content = view;
-        LocalizationService.Apply(view, LocalizationService.CurrentLanguage);
         foreach (var button in Navigation.Children.OfType<Button>())
             button.FontWeight = Equals(button.Tag, key) ? FontWeights.Bold : FontWeights.Normal;
         if (settings.Current.LastPage == key) return;
@@ -118,6 +119,8 @@ public partial class MainWindow : Window
         LocalizationService.Apply(this, language);
         foreach (var view in created.Values)
         {
+            // The page on screen was walked with the window; the others are walked here.
+            if (!ReferenceEquals(view, PageHost.Content)) LocalizationService.Apply(view, language);
             if (view is IRefreshable refreshable) refreshable.Refresh();
             if (view is AboutView about) about.RefreshLanguage();
             if (view is DashboardView dashboard) dashboard.RefreshGreeting();
