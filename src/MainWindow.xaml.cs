@@ -5,7 +5,8 @@
  * and asks the built pages to refresh their texts. With MinimizeToTray on, the close button only
  * hides the window in the notification area, whose menu reopens it or exits the program; while the
  * window is hidden or minimized, telemetry runs in background mode. Hardware alerts appear as
- * balloons from the notification-area icon, in the current language.
+ * balloons from the notification-area icon, in the current language. The settings page's update
+ * check runs here and opens UpdateWindow when a newer version is published.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
     /// </summary>
     private volatile bool hidden;
 
-    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, WallpaperService wallpapers)
+    public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, WallpaperService wallpapers, FirebaseAuthService authentication)
     {
         InitializeComponent();
         MonochromeTheme.Apply(this);
@@ -50,10 +51,13 @@ public partial class MainWindow : Window
             ["network"] = () => new NetworkView(Status, rollback),
             ["devices"] = () => new DevicesView(Status),
             ["health"] = () => new HealthCenterView(telemetry, rollback, Status),
+            ["assistant"] = () => new AssistantView(telemetry, Status, authentication),
             ["tools"] = () => new ToolsView(Status),
             ["apps"] = () => new AppsView(Status),
             ["wallpapers"] = () => new WallpapersView(wallpapers, settings, Status),
             ["rollback"] = () => new RollbackView(rollback, Status),
+            ["community"] = () => new CommunityView(settings, authentication, Status),
+            ["settings"] = () => new SettingsView(settings, authentication, Status, ApplyLanguage, CheckForUpdatesAsync),
             ["about"] = () => new AboutView(settings, overlay, Status),
         };
 
@@ -85,8 +89,9 @@ public partial class MainWindow : Window
     private void Status(string text) => StatusText.Text = text;
 
     /// <summary>
-    /// An unknown key shows the dashboard. The page is translated as it is shown, since pages that
-    /// were off screen missed the last language walk.
+    /// An unknown key shows the dashboard. A page is translated once when it is built; a language
+    /// walk writes every text back from its first original, so walking it again on each visit
+    /// would wipe what the page has shown since.
     /// </summary>
     private void Navigate(string key)
     {
@@ -95,9 +100,9 @@ public partial class MainWindow : Window
         {
             view = pages[key]();
             created[key] = view;
+            LocalizationService.Apply(view, LocalizationService.CurrentLanguage);
         }
         PageHost.Content = view;
-        LocalizationService.Apply(view, LocalizationService.CurrentLanguage);
         foreach (var button in Navigation.Children.OfType<Button>())
             button.FontWeight = Equals(button.Tag, key) ? FontWeights.Bold : FontWeights.Normal;
         if (settings.Current.LastPage == key) return;
@@ -115,12 +120,41 @@ public partial class MainWindow : Window
         LocalizationService.Apply(this, language);
         foreach (var view in created.Values)
         {
+            // The page on screen was walked with the window; the others are walked here.
+            if (!ReferenceEquals(view, PageHost.Content)) LocalizationService.Apply(view, language);
             if (view is IRefreshable refreshable) refreshable.Refresh();
             if (view is AboutView about) about.RefreshLanguage();
             if (view is DashboardView dashboard) dashboard.RefreshGreeting();
         }
         openItem.Text = LocalizationService.IsSpanish ? "Abrir DALNELIO" : "Open DALNELIO";
         exitItem.Text = LocalizationService.IsSpanish ? "Salir" : "Exit";
+    }
+
+    /// <summary>
+    /// SettingsView's update check: a newer published version opens UpdateWindow; otherwise, or
+    /// when the manifest cannot be had, the status line says so.
+    /// </summary>
+    private async Task CheckForUpdatesAsync()
+    {
+        bool spanish = LocalizationService.IsSpanish;
+        Status(spanish ? "Buscando actualizaciones…" : "Checking for updates…");
+        UpdateManifest? manifest;
+        try
+        {
+            manifest = await new UpdateService().CheckAsync();
+        }
+        catch (Exception)
+        {
+            Status(spanish ? "No se pudo comprobar si hay actualizaciones" : "Updates could not be checked right now");
+            return;
+        }
+        if (manifest == null)
+        {
+            Status(spanish ? "DALNELIO está actualizado" : "DALNELIO is up to date");
+            return;
+        }
+        Status(spanish ? $"Versión {manifest.Version} disponible" : $"Version {manifest.Version} is available");
+        new UpdateWindow(manifest, spanish) { Owner = this }.ShowDialog();
     }
 
     private void ShowFromTray()
