@@ -21,7 +21,6 @@ public partial class App : Application
     {
         base.OnStartup(e);
         settings = new AppSettingsService();
-        DispatcherUnhandledException += (_, args) => WriteCrashLog(args.Exception);
         AppDomain.CurrentDomain.UnhandledException += (_, args) => WriteCrashLog(args.ExceptionObject as Exception);
         TaskScheduler.UnobservedTaskException += (_, args) => WriteCrashLog(args.Exception);
 

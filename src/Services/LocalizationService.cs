@@ -75,6 +75,7 @@ public static class LocalizationService
         ["Rollback Center"] = "Centro de reversión",
         ["DALNELIO Assistant"] = "Asistente DALNELIO",
         ["Settings"] = "Configuración",
+        ["About"] = "Acerca de",
         ["Agency performance suite"] = "Suite de rendimiento de LanveZa",
         ["Free edition"] = "Edición gratuita",
         ["SYSTEM ONLINE"] = "SISTEMA EN LÍNEA",

@@ -1,7 +1,8 @@
 /*
  * Reads total processor utility and the current processor frequency from Windows' performance
  * data helper (PDH), the figures Task Manager shows. The query is opened on the first Sample, so
- * that call only records the baseline; later calls report the interval since the previous one.
+ * that call only records the baseline and returns zeros; later calls report the interval since
+ * the previous one.
  * A reading Windows cannot give throws, and the caller falls back to its other sources.
  */
 using System.Runtime.InteropServices;
@@ -21,7 +22,13 @@ public sealed class NativeCpuSampler : IDisposable
 
     public CpuSample Sample()
     {
-        if (query == IntPtr.Zero) Open();
+        if (query == IntPtr.Zero)
+        {
+            // PDH rates need two collections, so the first call only takes the baseline.
+            Open();
+            PdhCollectQueryData(query);
+            return default;
+        }
         if (PdhCollectQueryData(query) != 0) throw new InvalidOperationException("Processor counters could not be collected.");
         var load = Read(utility) ?? throw new InvalidOperationException("Processor utility is not available yet.");
         // Processor Frequency is the nominal clock; % Processor Performance scales it to the clock
@@ -44,7 +51,7 @@ public sealed class NativeCpuSampler : IDisposable
     private static double? Read(IntPtr counter)
     {
         if (counter == IntPtr.Zero) return null;
-        return PdhGetFormattedCounterValue(counter, PdhFmtDouble | PdhFmtNoCap100, out _, out var value) == 0 && value.Status == 0
+        return PdhGetFormattedCounterValue(counter, PdhFmtDouble | PdhFmtNoCap100, out _, out var value) == 0 && value.Status <= 1
             ? value.Value
             : null;
     }

@@ -4,9 +4,9 @@
  */
 namespace LibreHardwareMonitor.Hardware;
 
-public enum HardwareType { Motherboard, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network }
+public enum HardwareType { Cpu, GpuNvidia, GpuAmd, GpuIntel }
 
-public enum SensorType { Voltage, Clock, Temperature, Load, Fan, Power, Data }
+public enum SensorType { Clock, Temperature, Load }
 
 public interface ISensor
 {

@@ -41,6 +41,21 @@ public sealed class SystemHealthServiceTests : IDisposable
     }
 
     [Fact]
+    public void ReportIsExportedWhenTemperaturesAreMissing()
+    {
+        // The report goes to Documents, which .NET takes from XDG_DOCUMENTS_DIR here.
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", folder.Root);
+        try
+        {
+            var path = new SystemHealthService().ExportReport(Calm with { CpuTemperature = double.NaN }, [], new RollbackService(), null);
+
+            Assert.StartsWith(folder.Root, path);
+            Assert.Contains("\"NaN\"", File.ReadAllText(path));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null); }
+    }
+
+    [Fact]
     public async Task MonitorConclusionFollowsItsPriorityOrder()
     {
         using var telemetry = new TelemetryService(new DalnelioAppSettings { HardwareSensors = false });
