@@ -188,9 +188,10 @@ public sealed class AppUninstallerService
 
     /// <summary>
     /// Looks for the install folder, the Store package's data folder, and folders named after the
-    /// app (its install folder's name or its display name without version) in Roaming, Local and
-    /// LocalLow AppData and ProgramData, directly or under its vendor's folder. Run values and
-    /// Startup shortcuts that start it and scheduled tasks named after it come as report-only items.
+    /// app (its install folder's name unless generic or version-like, or its display name without
+    /// version) in Roaming, Local and LocalLow AppData and ProgramData, directly or under its
+    /// vendor's folder. Run values and Startup shortcuts that start it and scheduled tasks named
+    /// after it come as report-only items.
     /// </summary>
     public IReadOnlyList<ResidualFolder> FindResidualFolders(InstalledApp app)
     {
@@ -212,6 +213,9 @@ public sealed class AppUninstallerService
             AddFolder(Path.Combine(local, "Packages", parts[0] + "_" + parts[^1]), "Package data", "Data folder of the package family");
 
         var folderName = location.Length > 0 ? Path.GetFileName(Normalize(location)) : string.Empty;
+        // A generic or version-like install folder (Chrome's ...\Google\Chrome\Application, "bin",
+        // "1.2.3") names no product.
+        if (Regex.IsMatch(folderName, @"^(application|app|bin|x64|x86|current|v?\d+(\.\d+)*)$", RegexOptions.IgnoreCase)) folderName = string.Empty;
         var names = ProductNames(app, folderName);
         var vendors = new[] { location.Length > 0 ? Path.GetFileName(Path.GetDirectoryName(Normalize(location))) ?? string.Empty : string.Empty, app.Publisher.Trim() }
             .Where(vendor => vendor.Length > 0 && !SharedNames.Contains(vendor) && vendor.IndexOfAny(Path.GetInvalidFileNameChars()) < 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();

@@ -370,9 +370,10 @@ public sealed class GameLibraryService
     }
 
     /// <summary>
-    /// Uninstall entries (machine 64- and 32-bit, current user) that are games: "Steam App N",
-    /// "Riot Game p.l" and "Uplay Install N" keys, and products of the game publishers above,
-    /// except the launchers themselves, system components and entries whose folder is gone.
+    /// Uninstall entries (machine 64- and 32-bit, current user) that are games: "Steam App N" and
+    /// "Uplay Install N" keys, and products of the game publishers above, except the launchers
+    /// themselves, system components and entries whose folder is gone. Riot games come from
+    /// ScanRiot.
     /// </summary>
     private static IEnumerable<GameRecord> ScanUninstallRegistry()
     {
@@ -402,15 +403,6 @@ public sealed class GameLibraryService
                     games.Add(new GameRecord(name, "Steam", install, false, exe, "Registry", $"steam://rungameid/{id[10..]}", LaunchKind: "Uri"));
                 else if (id.StartsWith("Uplay Install ", StringComparison.OrdinalIgnoreCase))
                     games.Add(new GameRecord(name, "Ubisoft", install, false, exe, "Registry", $"uplay://launch/{id[14..]}/0", LaunchKind: "Uri"));
-                else if (id.StartsWith("Riot Game ", StringComparison.OrdinalIgnoreCase))
-                {
-                    // The client's uninstall command names product and patchline; the same
-                    // command with --launch- starts the game.
-                    Match command = Regex.Match(entry?.GetValue("UninstallString")?.ToString() ?? string.Empty, "^\"(?<client>[^\"]+)\"\\s*(?<args>.*)$");
-                    games.Add(new GameRecord(name, "Riot", install, false, exe, "Registry",
-                        command.Success ? command.Groups["client"].Value : null,
-                        command.Success ? command.Groups["args"].Value.Replace("--uninstall-", "--launch-") : null));
-                }
                 else if (GamePublishers.TryGetValue(publisher.TrimEnd('.'), out string? launcher))
                     games.Add(new GameRecord(name, launcher, install, false, exe, "Registry"));
             }

@@ -24,6 +24,7 @@ public static class GameRouteDiagnosticsService
     private const int AfInet = 2;
     private const int TcpTableOwnerPidConnections = 4;
     private const uint EstablishedState = 5;
+    private const uint ErrorInsufficientBuffer = 122;
 
     public static async Task<GameRouteResult> RunAsync(GameRecord game)
     {
@@ -48,7 +49,12 @@ public static class GameRouteDiagnosticsService
         var table = Marshal.AllocHGlobal(size);
         try
         {
-            if (GetExtendedTcpTable(table, ref size, false, AfInet, TcpTableOwnerPidConnections, 0) != 0) return [];
+            // The table can grow between the size call and the read; the call then reports the
+            // size it needs now, so the buffer is made that large and read again.
+            uint result;
+            while ((result = GetExtendedTcpTable(table, ref size, false, AfInet, TcpTableOwnerPidConnections, 0)) == ErrorInsufficientBuffer)
+                table = Marshal.ReAllocHGlobal(table, size);
+            if (result != 0) return [];
             // The table is a row count followed by rows of six DWORDs: state, local address and
             // port, remote address and port, owning process ID. Ports are in network byte order.
             var count = Marshal.ReadInt32(table);

@@ -60,7 +60,8 @@ public sealed class GameRuntimeProfileService : IDisposable
         Process? game = null;
         while (game is null && !disposed.IsCancellationRequested)
         {
-            Process[] found = Process.GetProcessesByName(name);
+            // Looked up off the caller's (UI) thread, which would otherwise stall once a poll.
+            Process[] found = await Task.Run(() => Process.GetProcessesByName(name));
             game = found.FirstOrDefault();
             foreach (Process other in found.Skip(1))
                 other.Dispose();

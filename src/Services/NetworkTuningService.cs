@@ -18,19 +18,19 @@ namespace LanveZa.BridaLio.Services;
 /// Id is the interface GUID under which Windows keeps the adapter's TCP/IP settings; Name is the
 /// interface alias that netsh and PowerShell take, and what the adapter list shows.
 /// </summary>
-public sealed record NetworkAdapterChoice(string Id, string Name, string Description)
+public sealed record NetworkAdapterChoice(string Id, string Name)
 {
     public override string ToString() => Name;
 }
 
-/// <summary>
-/// An adapter's state before the first change: its static DNS servers (none when they came from
-/// DHCP) and its LSO keyword values, "1" or "0", or null when the driver has no such keyword.
-/// </summary>
-public sealed record NetworkAdapterBackup(string Name, string[] DnsServers, string? LsoIPv4, string? LsoIPv6);
-
 public sealed class NetworkTuningService
 {
+    /// <summary>
+    /// An adapter's state before the first change: its static DNS servers (none when they came from
+    /// DHCP) and its LSO keyword values, "1" or "0", or null when the driver has no such keyword.
+    /// </summary>
+    private sealed record NetworkAdapterBackup(string Name, string[] DnsServers, string? LsoIPv4, string? LsoIPv6);
+
     private const string InterfacesKey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\";
     /// <summary>
     /// The device class of network adapters; each numbered subkey is one adapter's driver settings.
@@ -45,7 +45,7 @@ public sealed class NetworkTuningService
         NetworkInterface.GetAllNetworkInterfaces()
             .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up &&
                               adapter.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
-            .Select(adapter => new NetworkAdapterChoice(adapter.Id, adapter.Name, adapter.Description))
+            .Select(adapter => new NetworkAdapterChoice(adapter.Id, adapter.Name))
             .ToArray());
 
     /// <summary>

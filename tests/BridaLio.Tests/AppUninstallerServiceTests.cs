@@ -42,6 +42,12 @@ public sealed class AppUninstallerServiceTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(folder.Root, "Apps", "Vendor")));
         Assert.True(File.Exists(Path.Combine(folder.Root, "Vendor", "Other Product", "keep.json")));
         Assert.Empty(service.FindResidualFolders(App("Widget Studio", install)));
+
+        // An install folder with a generic name gives no match on that name.
+        var browser = Path.Combine(folder.Root, "Apps", "Vendor", "Browser", "Application");
+        Write(Path.Combine(browser, "browser.exe"), 100);
+        Write(Path.Combine(folder.Root, "Application", "other.json"), 10);
+        Assert.Equal([browser], service.FindResidualFolders(App("Vendor Browser", browser)).Select(item => item.Path));
     }
 
     [Fact]

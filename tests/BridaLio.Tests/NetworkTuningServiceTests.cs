@@ -12,7 +12,7 @@ public sealed class NetworkTuningServiceTests : IDisposable
     [Fact]
     public async Task RestoreWithoutBackupReturnsMinusTwo()
     {
-        var adapter = new NetworkAdapterChoice("{00000000-0000-0000-0000-000000000001}", "Ethernet", "Test adapter");
+        var adapter = new NetworkAdapterChoice("{00000000-0000-0000-0000-000000000001}", "Ethernet");
 
         Assert.Equal(-2, await new NetworkTuningService().RestoreAdapterAsync(adapter));
     }
