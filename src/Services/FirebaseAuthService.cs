@@ -102,7 +102,8 @@ public sealed class FirebaseAuthService
 
     /// <summary>
     /// The current session with an ID token valid for at least another minute, renewed through
-    /// the refresh token when it is older. Signed out, it throws UNAUTHENTICATED.
+    /// the refresh token when it is older. Signed out, or when the service refuses the refresh
+    /// token (then it signs out), it throws UNAUTHENTICATED.
     /// </summary>
     public async Task<FirebaseSession> GetValidSessionAsync(CancellationToken cancellationToken = default)
     {
@@ -124,7 +125,15 @@ public sealed class FirebaseAuthService
                     ["refresh_token"] = current.RefreshToken
                 })
             };
-            using var document = await SendAsync(request, cancellationToken);
+            JsonDocument document;
+            try { document = await SendAsync(request, cancellationToken); }
+            catch (FirebaseAuthException)
+            {
+                // The service refused the refresh token, so the session is over.
+                if (Session == current) SignOut();
+                throw SignedOut();
+            }
+            using var _ = document;
             JsonElement root = document.RootElement;
             FirebaseSession renewed = current with
             {

@@ -23,11 +23,6 @@ public sealed class AuthAccounts
     public int IdTokenLifetime { get; set; } = 3600;
 
     /// <summary>
-    /// The emails password resets were asked for, in order.
-    /// </summary>
-    public List<string> PasswordResets { get; } = new();
-
-    /// <summary>
     /// The user ID an unexpired ID token belongs to, or null.
     /// </summary>
     public string? UserFor(string? idToken)
@@ -48,7 +43,7 @@ public sealed class AuthAccounts
             if (byEmail.ContainsKey(email)) throw new StandInError(400, "EMAIL_EXISTS");
             var account = new Account(Convert.ToHexString(RandomNumberGenerator.GetBytes(14)).ToLowerInvariant(), email, password);
             byEmail[email] = account;
-            return WithTokens(new JsonObject { ["kind"] = "identitytoolkit#SignupNewUserResponse", ["localId"] = account.Uid, ["email"] = account.Email }, account.Uid);
+            return WithTokens(new JsonObject { ["localId"] = account.Uid, ["email"] = account.Email }, account.Uid);
         }
     }
 
@@ -65,11 +60,9 @@ public sealed class AuthAccounts
             if (!byEmail.TryGetValue(email, out var account) || account.Password != password) throw new StandInError(400, "INVALID_LOGIN_CREDENTIALS");
             return WithTokens(new JsonObject
             {
-                ["kind"] = "identitytoolkit#VerifyPasswordResponse",
                 ["localId"] = account.Uid,
                 ["email"] = account.Email,
-                ["displayName"] = account.DisplayName,
-                ["registered"] = true
+                ["displayName"] = account.DisplayName
             }, account.Uid);
         }
     }
@@ -81,8 +74,7 @@ public sealed class AuthAccounts
             string uid = UserFor((string?)body["idToken"]) ?? throw new StandInError(400, "INVALID_ID_TOKEN");
             var account = byEmail.Values.First(item => item.Uid == uid);
             if (body["displayName"] is JsonValue name) account.DisplayName = (string?)name ?? string.Empty;
-            var answer = new JsonObject { ["localId"] = uid, ["email"] = account.Email, ["displayName"] = account.DisplayName };
-            return body["returnSecureToken"] is JsonValue secure && (bool?)secure == true ? WithTokens(answer, uid) : answer;
+            return WithTokens(new JsonObject { ["localId"] = uid, ["email"] = account.Email, ["displayName"] = account.DisplayName }, uid);
         }
     }
 
@@ -93,15 +85,14 @@ public sealed class AuthAccounts
         lock (gate)
         {
             if (!byEmail.ContainsKey(email)) throw new StandInError(400, "EMAIL_NOT_FOUND");
-            PasswordResets.Add(email);
         }
-        return new JsonObject { ["kind"] = "identitytoolkit#GetOobConfirmationCodeResponse", ["email"] = email };
+        return new JsonObject { ["email"] = email };
     }
 
     /// <summary>
     /// The refresh-token exchange, sent as a form; its answer uses snake_case names.
     /// </summary>
-    public JsonObject Refresh(IReadOnlyDictionary<string, string> form, string projectId)
+    public JsonObject Refresh(IReadOnlyDictionary<string, string> form)
     {
         if (!form.TryGetValue("grant_type", out var grant) || grant != "refresh_token") throw new StandInError(400, "INVALID_GRANT_TYPE");
         lock (gate)
@@ -111,13 +102,9 @@ public sealed class AuthAccounts
             idTokens[idToken] = (uid, DateTimeOffset.UtcNow.AddSeconds(IdTokenLifetime));
             return new JsonObject
             {
-                ["access_token"] = idToken,
                 ["expires_in"] = IdTokenLifetime.ToString(),
-                ["token_type"] = "Bearer",
                 ["refresh_token"] = refresh,
-                ["id_token"] = idToken,
-                ["user_id"] = uid,
-                ["project_id"] = projectId
+                ["id_token"] = idToken
             };
         }
     }

@@ -86,7 +86,6 @@ public sealed class FirestoreDocuments
         int limit = query["limit"] is JsonValue value ? (int)value : int.MaxValue;
         string readTime = Timestamp();
         var results = new JsonArray();
-        if (Licence.Contains(collection)) return new JsonArray(new JsonObject { ["readTime"] = readTime });
         if (!Stored.Contains(collection)) throw Denied();
         string prefix = $"{databasePath}/documents/{collection}/";
         lock (gate)

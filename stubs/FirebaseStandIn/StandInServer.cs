@@ -119,7 +119,7 @@ public sealed class StandInServer : IDisposable
                 var form = body.Split('&', StringSplitOptions.RemoveEmptyEntries)
                     .Select(pair => pair.Split('=', 2))
                     .ToDictionary(pair => WebUtility.UrlDecode(pair[0]), pair => pair.Length > 1 ? WebUtility.UrlDecode(pair[1]) : string.Empty);
-                await WriteJsonAsync(context.Response, 200, Accounts.Refresh(form, "stand-in"));
+                await WriteJsonAsync(context.Response, 200, Accounts.Refresh(form));
             }
             else if (firestore)
             {
@@ -150,7 +150,9 @@ public sealed class StandInServer : IDisposable
         }
         catch (Exception)
         {
-            // The client went away or the listener stopped; nothing is left to answer.
+            // Anything else fails the request, unless the client went away or the listener
+            // stopped and nothing is left to answer.
+            try { context.Response.StatusCode = 500; context.Response.Close(); } catch { }
         }
     }
 

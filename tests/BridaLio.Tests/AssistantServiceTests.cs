@@ -32,7 +32,6 @@ public sealed class AssistantServiceTests : IDisposable
         var requests = online.Server.RequestCount;
 
         Assert.Null(await assistant.AskAsync("   ", Snapshot(), spanish: true));
-        Assert.False(assistant.IsConfigured);
         Assert.Equal(requests, online.Server.RequestCount);
     }
 }

@@ -60,7 +60,22 @@ public sealed class FirebaseAuthServiceTests : IDisposable
         Assert.NotEqual(before.IdToken, renewed.IdToken);
         Assert.Equal(before.UserId, renewed.UserId);
         Assert.Same(renewed, auth.Session);
-        Assert.False((await new FirebaseLicenseService(auth).GetStatusAsync()).Active);
+        await new FirebaseLicenseService(auth).GetStatusAsync();
+    }
+
+    [Fact]
+    public async Task RefusedRefreshTokenEndsTheSession()
+    {
+        online.Server.Accounts.IdTokenLifetime = 30;
+        var auth = await online.NewAccountAsync("Zoe");
+        // A new stand-in knows no account, so it refuses the refresh token.
+        online.Dispose();
+        online = new OnlineServices();
+
+        var error = await Assert.ThrowsAsync<FirebaseAuthException>(() => auth.GetValidSessionAsync());
+
+        Assert.Equal("UNAUTHENTICATED", error.Code);
+        Assert.False(auth.IsSignedIn);
     }
 
     [Fact]

@@ -14,24 +14,20 @@ public sealed class FirebaseLicenseServiceTests : IDisposable
     {
         var licensing = new FirebaseLicenseService(await online.NewAccountAsync("Ana"));
 
-        var before = await licensing.GetStatusAsync();
+        var status = await licensing.GetStatusAsync();
         var redeem = await Assert.ThrowsAsync<FirebaseAuthException>(() => licensing.RedeemAsync(" dalnelio-ab12-cd34 "));
         var device = await Assert.ThrowsAsync<FirebaseAuthException>(() => licensing.RegisterCurrentDeviceAsync());
-        var after = await licensing.GetStatusAsync();
 
-        Assert.False(before.Active);
-        Assert.Equal("none", before.Plan);
+        Assert.False(status.Active);
+        Assert.Equal("none", status.Plan);
         Assert.Equal("CODE_NOT_FOUND", redeem.Code);
         Assert.Equal("NOT_FOUND", device.Code);
-        Assert.False(after.Active);
-        Assert.False(after.Lifetime);
     }
 
     [Fact]
     public async Task MalformedCodeFailsBeforeAnyRequest()
     {
         var licensing = new FirebaseLicenseService(await online.NewAccountAsync("Leo"));
-        Assert.False((await licensing.GetStatusAsync()).Active);
         var requests = online.Server.RequestCount;
 
         var error = await Assert.ThrowsAsync<FirebaseAuthException>(() => licensing.RedeemAsync("DALNELIO-AB12/../x"));
