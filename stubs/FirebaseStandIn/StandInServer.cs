@@ -1,7 +1,7 @@
 /*
  * Stand-in for the online services: the HTTP side. One HttpListener on a loopback port answers,
- * under the paths the program builds when FIREBASE_AUTH_EMULATOR_HOST and FIRESTORE_EMULATOR_HOST
- * name this host:
+ * under the paths a Debug build of the program builds when FIREBASE_AUTH_EMULATOR_HOST and
+ * FIRESTORE_EMULATOR_HOST name this host:
  *   /identitytoolkit.googleapis.com/v1/accounts:{signUp|signInWithPassword|update|sendOobCode}
  *   /securetoken.googleapis.com/v1/token
  *   /v1/projects/{project}/databases/(default)/documents/{collection}/{id}   GET, PATCH
