@@ -143,7 +143,7 @@ public sealed class GameRuntimeProfileService : IDisposable
             change();
             return true;
         }
-        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException or NotSupportedException or DllNotFoundException or EntryPointNotFoundException)
+        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             return false;
         }
