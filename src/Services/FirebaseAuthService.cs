@@ -227,7 +227,7 @@ public sealed class FirebaseAuthService
         root.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     private static string RequireEmail(string email) =>
-        string.IsNullOrWhiteSpace(email) ? throw new FirebaseAuthException("EMAIL_REQUIRED", "Enter an email address.") : email.Trim();
+        string.IsNullOrWhiteSpace(email) ? throw new FirebaseAuthException("EMAIL_REQUIRED", "Enter an email address.") : email;
 
     private static FirebaseAuthException SignedOut() => new("UNAUTHENTICATED", "Sign in to your DALNELIO Account.");
 
