@@ -36,8 +36,12 @@ public sealed class OverlayService
     }
 
     /// <summary>
-    /// Runs on the telemetry thread; BeginInvoke keeps the sampler from waiting on the UI.
+    /// Runs on the telemetry thread; BeginInvoke keeps the sampler from waiting on the UI, and
+    /// nothing is queued while the overlay is hidden.
     /// </summary>
-    private void Telemetry_Updated(object? sender, TelemetrySnapshot snapshot) =>
+    private void Telemetry_Updated(object? sender, TelemetrySnapshot snapshot)
+    {
+        if (window is null) return;
         Application.Current?.Dispatcher.BeginInvoke(() => window?.Update(snapshot));
+    }
 }
