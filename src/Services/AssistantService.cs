@@ -11,6 +11,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace LanveZa.BridaLio.Services;
 
@@ -58,6 +59,7 @@ public sealed class AssistantService
         // Property names become JSON keys; JsonContent.Create applies web defaults (camelCase, so
         // drive.Name becomes "name"), while JsonSerializer.Serialize in the fallback keeps names
         // as written. The drive projection is lazy and is enumerated only during serialization.
+        // Both write a missing (NaN) reading as the named literal "NaN" instead of throwing.
         var context = new
         {
             cpu = new { name = snapshot.CpuName, load = snapshot.CpuLoad, temperature = snapshot.CpuTemperature, clock = snapshot.CpuClock },
@@ -83,7 +85,8 @@ public sealed class AssistantService
             var session = await authentication.GetValidSessionAsync(cancellationToken);
             using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
             {
-                Content = JsonContent.Create(new { question, language = spanish ? "es" : "en", context })
+                Content = JsonContent.Create(new { question, language = spanish ? "es" : "en", context },
+                    options: new JsonSerializerOptions(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals })
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.IdToken);
             using var response = await Client.SendAsync(request, cancellationToken);
@@ -114,7 +117,7 @@ public sealed class AssistantService
                     // The telemetry travels as serialized JSON text inside the prompt, not as
                     // structured fields.
                     role = "user",
-                    parts = new[] { new { text = $"Question: {question}\nCurrent DALNELIO telemetry: {JsonSerializer.Serialize(context)}" } }
+                    parts = new[] { new { text = $"Question: {question}\nCurrent DALNELIO telemetry: {JsonSerializer.Serialize(context, new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals })}" } }
                 }
             }
         };

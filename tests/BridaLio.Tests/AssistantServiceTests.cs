@@ -9,8 +9,9 @@ public sealed class AssistantServiceTests : IDisposable
 
     public void Dispose() => online.Dispose();
 
+    // Temperatures are NaN, as TelemetryService reports them without a sensor.
     private static TelemetrySnapshot Snapshot() =>
-        new(37.6, 0, 0, 12, 0, 0, 48, 7.7, 16, 50, 100, Array.Empty<DriveSnapshot>(), 0, 0, 212, TimeSpan.FromHours(1), "Test CPU 8-Core", "Test GPU");
+        new(37.6, double.NaN, 0, 12, double.NaN, 0, 48, 7.7, 16, 50, 100, Array.Empty<DriveSnapshot>(), 0, 0, 212, TimeSpan.FromHours(1), "Test CPU 8-Core", "Test GPU");
 
     [Fact]
     public async Task QuestionIsAnsweredThroughTheEndpoint()
