@@ -4,9 +4,10 @@
  * stores it. The status line shows what the pages report. A language switch translates the window
  * and asks the built pages to refresh their texts. With MinimizeToTray on, the close button only
  * hides the window in the notification area, whose menu reopens it or exits the program; while the
- * window is hidden or minimized, telemetry runs in background mode. Hardware alerts appear as
- * balloons from the notification-area icon, in the current language. The settings page's update
- * check runs here and opens UpdateWindow when a newer version is published.
+ * window is hidden or minimized and Background efficiency is on, telemetry runs in background
+ * mode. Hardware alerts appear as balloons from the notification-area icon, in the current
+ * language. The settings page's update check runs here and opens UpdateWindow when a newer version
+ * is published.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -34,6 +35,10 @@ public partial class MainWindow : Window
     /// Mirrors !IsVisible for the telemetry thread, which may not read the window's properties.
     /// </summary>
     private volatile bool hidden;
+    /// <summary>
+    /// The language of the last walk; null until the constructor's first one.
+    /// </summary>
+    private string? walkedLanguage;
 
     public MainWindow(AppSettingsService settings, TelemetryService telemetry, OverlayService overlay, RollbackService rollback, HardwareAlertService alerts, WallpaperService wallpapers, FirebaseAuthService authentication)
     {
@@ -115,8 +120,15 @@ public partial class MainWindow : Window
         if (sender is Button { Tag: string key }) Navigate(key);
     }
 
+    /// <summary>
+    /// Walks the window and the built pages only when the language changes: a walk writes every
+    /// text back from its first original, so a settings save with the same language would wipe
+    /// what the pages show.
+    /// </summary>
     private void ApplyLanguage(string language)
     {
+        if (language == walkedLanguage) return;
+        walkedLanguage = language;
         LocalizationService.Apply(this, language);
         foreach (var view in created.Values)
         {

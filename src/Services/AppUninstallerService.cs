@@ -190,8 +190,8 @@ public sealed class AppUninstallerService
     /// Looks for the install folder, the Store package's data folder, and folders named after the
     /// app (its install folder's name unless generic or version-like, or its display name without
     /// version) in Roaming, Local and LocalLow AppData and ProgramData, directly or under its
-    /// vendor's folder. Run values and Startup shortcuts that start it and scheduled tasks named
-    /// after it come as report-only items.
+    /// vendor's folder. Run values that start it or are named after it, and Startup shortcuts and
+    /// scheduled tasks named after it, come as report-only items.
     /// </summary>
     public IReadOnlyList<ResidualFolder> FindResidualFolders(InstalledApp app)
     {

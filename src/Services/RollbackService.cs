@@ -17,8 +17,8 @@ namespace LanveZa.BridaLio.Services;
 /// <summary>
 /// Hive is "HKCU" or "HKLM". Value is the prior value as text (numbers in decimal, MultiString
 /// lines joined by newlines, Binary in hex), null when it did not exist. Kind is the registry value
-/// kind of the prior value, or "PowerPlan" for the active power scheme, whose Value is the scheme
-/// id.
+/// kind of the prior value (for a value that did not exist, the kind being written), or
+/// "PowerPlan" for the active power scheme, whose Value is the scheme id.
 /// </summary>
 public sealed record RollbackEntry(string Group, string Hive, string SubKey, string Name, string? Value, bool Existed, string Kind, DateTime CapturedAt);
 

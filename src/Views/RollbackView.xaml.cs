@@ -29,8 +29,9 @@ public partial class RollbackView : UserControl, IRefreshable
         // HKCU\Software\X\Y.
         EntryList.ItemsSource=rollback.Entries.Select(entry=>new{Entry=entry,Group=entry.Group,Path=$"{entry.Hive}\\{entry.SubKey}\\{entry.Name}",Meta=LocalizationService.IsSpanish?$"{entry.CapturedAt:g} · riesgo bajo · {(NeedsRestart(entry)?"requiere reinicio o nueva sesión":"efecto inmediato")}":$"{entry.CapturedAt:g} · low risk · {(NeedsRestart(entry)?"restart or sign-in required":"immediate effect")}",NewValue=Friendly(entry,rollback.ReadCurrent(entry),true),OldValue=Friendly(entry,entry.Value,entry.Existed),RestoreText=LocalizationService.IsSpanish?"Restaurar":"Restore"}).ToArray();
         // BeginInvoke queues Apply to run after the current work, once the rebuilt list is in
-        // place.
-        Dispatcher.BeginInvoke(()=>LocalizationService.Apply(this,LocalizationService.CurrentLanguage));}
+        // place. The walk writes back the count and state it first stored, so the header set
+        // above is put back after it.
+        Dispatcher.BeginInvoke(()=>{var count=CountText.Text;var state=StateText.Text;LocalizationService.Apply(this,LocalizationService.CurrentLanguage);CountText.Text=count;StateText.Text=state;});}
 
     /// <summary>
     /// Case-insensitive substring matches, so any SubKey or Group that merely contains these words
