@@ -232,8 +232,9 @@ public sealed class GameLibraryService
     // ---------- sources ----------
 
     /// <summary>
-    /// A source that fails (a missing folder, an unreadable file, no registry here) adds what it
-    /// found before failing and leaves the other sources running.
+    /// A source that fails (a missing folder, an unreadable file, no registry here) leaves the
+    /// other sources running; one that yields as it goes keeps what it yielded before failing, one
+    /// that builds its list first adds nothing.
     /// </summary>
     private static void AddFrom(List<GameRecord> games, Func<IEnumerable<GameRecord>> source)
     {
@@ -297,8 +298,8 @@ public sealed class GameLibraryService
     }
 
     /// <summary>
-    /// One JSON .item file per Epic Games install under %ProgramData%; incomplete installs and
-    /// items not in the games category are skipped.
+    /// One JSON .item file per Epic Games install under %ProgramData%; unreadable files, incomplete
+    /// installs and items not in the games category are skipped.
     /// </summary>
     private static IEnumerable<GameRecord> ScanEpic()
     {
@@ -309,7 +310,10 @@ public sealed class GameLibraryService
             yield break;
         foreach (string file in Directory.EnumerateFiles(manifests, "*.item"))
         {
-            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(file));
+            JsonDocument parsed;
+            try { parsed = JsonDocument.Parse(File.ReadAllText(file)); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { continue; }
+            using JsonDocument document = parsed;
             JsonElement item = document.RootElement;
             string Text(string name) => item.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
             bool incomplete = item.TryGetProperty("bIsIncompleteInstall", out JsonElement flag) && flag.ValueKind == JsonValueKind.True;
@@ -320,7 +324,7 @@ public sealed class GameLibraryService
                 continue;
             string launch = Text("LaunchExecutable");
             yield return new GameRecord(Text("DisplayName"), "Epic Games", install, false,
-                launch.Length > 0 ? Path.Combine(install, launch) : null,
+                launch.Length > 0 ? Normalize(Path.Combine(install, launch)) : null,
                 LaunchTarget: $"com.epicgames.launcher://apps/{Text("CatalogNamespace")}%3A{Text("CatalogItemId")}%3A{Text("AppName")}?action=launch&silent=true",
                 LaunchKind: "Uri");
         }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using LanveZa.BridaLio.Services;
 using Xunit;
 
@@ -7,10 +8,12 @@ public sealed class GameLibraryServiceTests : IDisposable
 {
     private readonly AppDataFolder folder = new();
     private readonly string? programFiles = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+    private readonly string? programData = Environment.GetEnvironmentVariable("ProgramData");
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("ProgramFiles(x86)", programFiles);
+        Environment.SetEnvironmentVariable("ProgramData", programData);
         folder.Dispose();
     }
 
@@ -56,6 +59,34 @@ public sealed class GameLibraryServiceTests : IDisposable
         Assert.Equal("steam://rungameid/220", game.LaunchTarget);
         Assert.Equal("Uri", game.LaunchKind);
         Assert.False(game.IsRunning);
+    }
+
+    [Fact]
+    public void EpicScanSkipsAnUnreadableManifestAndListsTheRest()
+    {
+        string data = Path.Combine(folder.Root, "ProgramData");
+        string manifests = Path.Combine(data, "Epic", "EpicGamesLauncher", "Data", "Manifests");
+        Directory.CreateDirectory(manifests);
+        File.WriteAllText(Path.Combine(manifests, "B.item"), "{ \"DisplayName\": ");
+        foreach (string name in new[] { "A", "C", "D" })
+        {
+            string install = Path.Combine(folder.Root, "Epic Games", name);
+            Directory.CreateDirectory(install);
+            File.WriteAllText(Path.Combine(manifests, name + ".item"), JsonSerializer.Serialize(new
+            {
+                DisplayName = "Game " + name, InstallLocation = install, LaunchExecutable = "Game/Binaries/Win64/Game.exe",
+                CatalogNamespace = "ns" + name, CatalogItemId = "item" + name, AppName = "app" + name, AppCategories = new[] { "public", "games" }
+            }));
+        }
+        Environment.SetEnvironmentVariable("ProgramData", data);
+
+        var games = new GameLibraryService().Scan().Where(game => game.Launcher == "Epic Games").OrderBy(game => game.Name).ToList();
+
+        Assert.Equal(["Game A", "Game C", "Game D"], games.Select(game => game.Name));
+        GameRecord first = games[0];
+        Assert.Equal(Path.Combine(folder.Root, "Epic Games", "A", "Game", "Binaries", "Win64", "Game.exe"), first.ExecutablePath);
+        Assert.Equal("com.epicgames.launcher://apps/nsA%3AitemA%3AappA?action=launch&silent=true", first.LaunchTarget);
+        Assert.Equal("Uri", first.LaunchKind);
     }
 
     [Fact]
