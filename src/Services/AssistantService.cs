@@ -30,6 +30,12 @@ public sealed class AssistantService
     /// with an exception rather than returning null.
     /// </summary>
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(35) };
+    /// <summary>
+    /// The backend body (web defaults) and the fallback prompt (names as written); both write a
+    /// missing (NaN) reading as the named literal "NaN" instead of throwing.
+    /// </summary>
+    private static readonly JsonSerializerOptions BackendJson = new(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
+    private static readonly JsonSerializerOptions PromptJson = new() { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     public AssistantService(FirebaseAuthService authentication)
     {
@@ -59,7 +65,6 @@ public sealed class AssistantService
         // Property names become JSON keys; JsonContent.Create applies web defaults (camelCase, so
         // drive.Name becomes "name"), while JsonSerializer.Serialize in the fallback keeps names
         // as written. The drive projection is lazy and is enumerated only during serialization.
-        // Both write a missing (NaN) reading as the named literal "NaN" instead of throwing.
         var context = new
         {
             cpu = new { name = snapshot.CpuName, load = snapshot.CpuLoad, temperature = snapshot.CpuTemperature, clock = snapshot.CpuClock },
@@ -85,8 +90,7 @@ public sealed class AssistantService
             var session = await authentication.GetValidSessionAsync(cancellationToken);
             using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
             {
-                Content = JsonContent.Create(new { question, language = spanish ? "es" : "en", context },
-                    options: new JsonSerializerOptions(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals })
+                Content = JsonContent.Create(new { question, language = spanish ? "es" : "en", context }, options: BackendJson)
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.IdToken);
             using var response = await Client.SendAsync(request, cancellationToken);
@@ -117,7 +121,7 @@ public sealed class AssistantService
                     // The telemetry travels as serialized JSON text inside the prompt, not as
                     // structured fields.
                     role = "user",
-                    parts = new[] { new { text = $"Question: {question}\nCurrent DALNELIO telemetry: {JsonSerializer.Serialize(context, new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals })}" } }
+                    parts = new[] { new { text = $"Question: {question}\nCurrent DALNELIO telemetry: {JsonSerializer.Serialize(context, PromptJson)}" } }
                 }
             }
         };
