@@ -106,19 +106,23 @@ public sealed class DalnelioSocialService
         var session = await auth.GetValidSessionAsync(token);
         if (profile.Uid == session.UserId) throw new InvalidOperationException("You cannot add your own profile.");
         // The ID joins sender and receiver, so sending again overwrites the same document and
-        // resets it to pending. A request in the opposite direction is a separate document.
+        // resets a pending request; an accepted one is left as it is, so the friendship stays. A
+        // request in the opposite direction is a separate document.
         var requestId = $"{session.UserId}_{profile.Uid}";
+        var accepted = new { structuredQuery = new { from = new[] { new { collectionId = "friend_requests" } }, where = new { compositeFilter = new { op = "AND", filters = new[] { EqualTo("senderUid", session.UserId), EqualTo("receiverUid", profile.Uid), EqualTo("status", "accepted") } } }, limit = 1 } };
+        using (var sent = await SendAsync(HttpMethod.Post, RunQueryUrl(), accepted, session.IdToken, token))
+            if (sent.RootElement.EnumerateArray().Any(item => item.TryGetProperty("document", out _))) return;
         var body = new { fields = new { senderUid = S(session.UserId), senderName = S(session.DisplayName), receiverUid = S(profile.Uid), status = S("pending"), createdAt = T(DateTimeOffset.UtcNow) } };
         await SendAsync(HttpMethod.Patch, DocumentUrl($"friend_requests/{requestId}"), body, session.IdToken, token);
     }
     public async Task<IReadOnlyList<FriendRequestInfo>> ReadIncomingAsync(CancellationToken token = default)
     {
         var session = await auth.GetValidSessionAsync(token);
-        var query = new { structuredQuery = new { from = new[] { new { collectionId = "friend_requests" } }, where = new { fieldFilter = new { field = new { fieldPath = "receiverUid" }, op = "EQUAL", value = S(session.UserId) } }, limit = 50 } };
+        var query = new { structuredQuery = new { from = new[] { new { collectionId = "friend_requests" } }, where = new { compositeFilter = new { op = "AND", filters = new[] { EqualTo("receiverUid", session.UserId), EqualTo("status", "pending") } } }, limit = 50 } };
         using var doc = await SendAsync(HttpMethod.Post, RunQueryUrl(), query, session.IdToken, token);
         var result = new List<FriendRequestInfo>();
-        // The limit of 50 applies before the status filter, so accepted requests still count
-        // toward it. The request ID is the last path segment of the document name.
+        // The query asks only for pending requests, so accepted ones never count toward the limit
+        // of 50. The request ID is the last path segment of the document name.
         foreach (var item in doc.RootElement.EnumerateArray()) if (item.TryGetProperty("document", out var document)) { var f = document.GetProperty("fields"); var status = Read(f, "status"); if (status == "pending") result.Add(new(document.GetProperty("name").GetString()?.Split('/').Last() ?? "", Read(f, "senderUid"), Read(f, "senderName"), status)); }
         return result;
     }
@@ -134,6 +138,10 @@ public sealed class DalnelioSocialService
     private string RunQueryUrl() => $"{FirebaseEndpoints.Firestore}/v1/projects/{config.ProjectId}/databases/(default)/documents:runQuery";
     private static object S(string value) => new { stringValue = value };
     private static object B(bool value) => new { booleanValue = value };
+    /// <summary>
+    /// A runQuery filter that matches documents whose string field holds exactly this value.
+    /// </summary>
+    private static object EqualTo(string field, string value) => new { fieldFilter = new { field = new { fieldPath = field }, op = "EQUAL", value = S(value) } };
     /// <summary>
     /// Writes the time in UTC in round-trip ISO 8601 form.
     /// </summary>

@@ -2,8 +2,8 @@
  * Stand-in for the online services: the Firestore part. Documents under public_profiles and
  * friend_requests are kept in memory and really read, written and queried: GET of one document,
  * PATCH that replaces every field or, with updateMask.fieldPaths, only the named ones (creating the
- * document when missing), and runQuery with one EQUAL fieldFilter and a limit, in document-name
- * order. Licence data is never served: documents under licenses and activation_codes are never
+ * document when missing), and runQuery with one EQUAL fieldFilter, or an AND of several, and a
+ * limit, in document-name order. Licence data is never served: documents under licenses and activation_codes are never
  * found, writing them is refused, and every commit is refused, so no licence can be granted here.
  */
 using System.Text.Json.Nodes;
@@ -72,17 +72,24 @@ public sealed class FirestoreDocuments
     }
 
     /// <summary>
-    /// Answers one structuredQuery: one collection, one fieldFilter with op EQUAL, and an optional
-    /// limit. No match gives one entry with only readTime, as Firestore does.
+    /// Answers one structuredQuery: one collection, one fieldFilter with op EQUAL or a
+    /// compositeFilter that ANDs such filters, and an optional limit. No match gives one entry with
+    /// only readTime, as Firestore does.
     /// </summary>
     public JsonArray RunQuery(string databasePath, JsonObject body)
     {
         var query = body["structuredQuery"] as JsonObject ?? throw Invalid("structuredQuery is required.");
         string collection = (string?)query["from"]?[0]?["collectionId"] ?? throw Invalid("from.collectionId is required.");
-        var filter = query["where"]?["fieldFilter"] as JsonObject ?? throw Invalid("Only one fieldFilter is supported.");
-        if ((string?)filter["op"] != "EQUAL") throw Invalid("Only the EQUAL operator is supported.");
-        string field = (string?)filter["field"]?["fieldPath"] ?? throw Invalid("field.fieldPath is required.");
-        var wanted = filter["value"] as JsonObject ?? throw Invalid("value is required.");
+        var where = query["where"] as JsonObject ?? throw Invalid("where is required.");
+        var filters = where["compositeFilter"] is JsonObject composite
+            ? (string?)composite["op"] == "AND" ? composite["filters"]?.AsArray().Select(item => item?["fieldFilter"]).ToArray() ?? [] : throw Invalid("Only the AND composite is supported.")
+            : [where["fieldFilter"]];
+        var conditions = filters.Select(filter =>
+        {
+            if (filter is not JsonObject || (string?)filter["op"] != "EQUAL") throw Invalid("Only EQUAL fieldFilters are supported.");
+            string field = (string?)filter["field"]?["fieldPath"] ?? throw Invalid("field.fieldPath is required.");
+            return (Field: field, Wanted: filter["value"] as JsonObject ?? throw Invalid("value is required."));
+        }).ToArray();
         int limit = query["limit"] is JsonValue value ? (int)value : int.MaxValue;
         string readTime = Timestamp();
         var results = new JsonArray();
@@ -94,7 +101,7 @@ public sealed class FirestoreDocuments
             {
                 if (results.Count >= limit) break;
                 if (!name.StartsWith(prefix, StringComparison.Ordinal) || name.IndexOf('/', prefix.Length) >= 0) continue;
-                if (document["fields"]?[field] is JsonObject stored && SameValue(stored, wanted))
+                if (conditions.All(condition => document["fields"]?[condition.Field] is JsonObject stored && SameValue(stored, condition.Wanted)))
                     results.Add(new JsonObject { ["document"] = document.DeepClone(), ["readTime"] = readTime });
             }
         }

@@ -52,5 +52,31 @@ public sealed class DalnelioSocialServiceTests : IDisposable
         Assert.Equal("pending", request.Status);
         Assert.Empty(await anaSocial.ReadIncomingAsync());
         Assert.Empty(await leoSocial.ReadIncomingAsync());
+
+        // Sending again leaves the accepted request as it is.
+        await leoSocial.SendFriendRequestAsync((await leoSocial.FindByHandleAsync("ana_pc"))!);
+        Assert.Empty(await anaSocial.ReadIncomingAsync());
+    }
+
+    [Fact]
+    public async Task FiftyAcceptedRequestsDoNotHideANewOne()
+    {
+        var ana = await online.NewAccountAsync("Ana");
+        var anaSocial = new DalnelioSocialService(ana);
+        await anaSocial.SaveProfileAsync(Profile(ana, "ana_pc", discoverable: true));
+        var senders = new List<FirebaseAuthService>();
+        for (int index = 0; index < 51; index++) senders.Add(await online.NewAccountAsync("Sender"));
+        // Requests are listed in ID order, which begins with the sender's UID: the newest request
+        // comes from the sender whose UID sorts last, after the fifty that were accepted.
+        senders.Sort((left, right) => string.CompareOrdinal(left.Session!.UserId, right.Session!.UserId));
+        foreach (var sender in senders)
+        {
+            var social = new DalnelioSocialService(sender);
+            await social.SendFriendRequestAsync((await social.FindByHandleAsync("ana_pc"))!);
+            if (sender != senders[^1]) await anaSocial.AcceptAsync((await anaSocial.ReadIncomingAsync()).Single());
+        }
+
+        var request = Assert.Single(await anaSocial.ReadIncomingAsync());
+        Assert.Equal($"{senders[^1].Session!.UserId}_{ana.Session!.UserId}", request.Id);
     }
 }
