@@ -5,7 +5,7 @@
  * text, content, tooltips, headers and list or grid column headers through T. Before each rewrite,
  * the untranslated string is stashed on the object itself in a private attached property. Every
  * later call therefore translates from that stored original, never from whichever language is on
- * screen. T can also be called directly for text that code builds at run time.
+ * screen, until code sets another text, which becomes the new original. T can also be called directly for text that code builds at run time.
  */
 using System;
 using System.Collections.Generic;
@@ -25,9 +25,9 @@ namespace LanveZa.BridaLio.Services;
 public static class LocalizationService
 {
     /// <summary>
-    /// Holds the text an object showed the first time the walk saw it, before any translation. It
-    /// is set on TextBlocks, prompt TextBoxes, string-content controls and GridView or DataGrid
-    /// columns. No object is more than one of these, so one property serves all of them. It is
+    /// Holds the text an object showed the first time the walk saw it, before any translation, or
+    /// the text that code set on it since. It is set on TextBlocks, prompt TextBoxes,
+    /// string-content controls and GridView or DataGrid columns. No object is more than one of these, so one property serves all of them. It is
     /// registered without metadata, so an object that has never been visited reads back null. The
     /// walk treats that null as "use the current value as the original".
     /// </summary>
@@ -812,20 +812,19 @@ public static class LocalizationService
         if (node is ContentControl contentControl &&
             contentControl.Content is string content)
         {
-            // Picks the key: the original stored on an earlier visit or, on the first visit, the
-            // string now shown. Reading the stored value first is what makes switching reversible.
-            // The Spanish string currently displayed is never itself a key, so in English mode T
-            // would return it unchanged and the control would stay in Spanish. Unlike
-            // TranslateText, there is no blank check here.
-            var key = (string?)(contentControl.GetValue(OriginalTextProperty) as string ?? content);
-            // On the first visit this line records the original; on later visits it writes back
-            // the same string it just read.
+            // Picks the key through KeyFor: the original stored on an earlier visit while the
+            // control still shows it or its translation, else the string now shown, so a label
+            // that code set since is kept. Reading the stored value first is what makes switching
+            // reversible. Unlike TranslateText, there is no blank check here.
+            var key = KeyFor(contentControl.GetValue(OriginalTextProperty) as string, content);
+            // Records the original on the first visit, and again whenever code changed the label.
             contentControl.SetValue(OriginalTextProperty, key);
-            // Assigning Content replaces the string the control shows. A Button showing "Flush DNS
-            // cache" with Apply("es"): nothing is stored, the key is "Flush DNS cache", and
-            // Content becomes "Vaciar caché DNS". Then Apply("en"): the stored key is read, T
-            // returns it unchanged, and Content is "Flush DNS cache" again.
-            contentControl.Content = T(key);
+            // SetCurrentValue replaces the string the control shows and keeps a binding on Content
+            // alive. A Button showing "Flush DNS cache" with Apply("es"): nothing is stored, the
+            // key is "Flush DNS cache", and Content becomes "Vaciar caché DNS". Then Apply("en"):
+            // the stored key is read, T returns it unchanged, and Content is "Flush DNS cache"
+            // again.
+            contentControl.SetCurrentValue(ContentControl.ContentProperty, T(key));
         }
 
         // Checked on every FrameworkElement, independently of the text and content blocks above.
@@ -949,16 +948,24 @@ public static class LocalizationService
         // before anything is stored. An element with no text on this walk gets its original
         // recorded on a later walk, once it has text.
         if (string.IsNullOrWhiteSpace(value)) return;
-        // The stored original wins over the current text; only when none is stored does the
-        // current text become the key. A TextBlock first seen as "CPU LOAD" stores that string and
-        // then shows "CARGA DE CPU" in Spanish. The next walk still looks up "CPU LOAD", not the
-        // Spanish text on screen.
-        var key = element.GetValue(OriginalTextProperty) as string ?? value;
+        // The stored original wins while the element still shows it or its translation; text that
+        // code set since becomes the key. A TextBlock first seen as "CPU LOAD" stores that string
+        // and then shows "CARGA DE CPU" in Spanish. The next walk still looks up "CPU LOAD", not
+        // the Spanish text on screen.
+        var key = KeyFor(element.GetValue(OriginalTextProperty) as string, value);
         // The key lives on the element itself, so it goes away with the element and no outside
         // table has to be kept in step with the tree.
         element.SetValue(OriginalTextProperty, key);
-        // Writes the result as the property's local value. With English selected, this writes the
-        // original straight back, which is how a switch from Spanish restores the source text.
-        element.SetValue(property, T(key));
+        // SetCurrentValue writes the result without replacing a binding, so bound and templated
+        // text still follows its source. With English selected, this writes the original straight
+        // back, which is how a switch from Spanish restores the source text.
+        element.SetCurrentValue(property, T(key));
     }
+
+    /// <summary>
+    /// The stored original stays the key while the text shown is that original or its Spanish
+    /// form; any other text was set after the last walk and becomes the key itself.
+    /// </summary>
+    private static string KeyFor(string? stored, string shown) =>
+        stored is not null && (shown == stored || Spanish.GetValueOrDefault(stored) == shown) ? stored : shown;
 }
