@@ -64,11 +64,20 @@ public partial class OnboardingWindow : Window
         ApplySelectedLanguage();
 
         // An existing session skips the account form and goes straight to the license check, which
-        // may close the window at once for a returning user.
+        // may close the window at once for a returning user. A device registration that fails
+        // keeps the account step open with the error, so the user can sign in again.
         if (authentication.IsSignedIn)
         {
             PopulateAccount(authentication.Session);
-            await ContinueAfterAuthenticationAsync();
+            try
+            {
+                await ContinueAfterAuthenticationAsync();
+            }
+            catch (Exception ex)
+            {
+                AccountStatus.Foreground = new SolidColorBrush(Color.FromRgb(255, 133, 133));
+                AccountStatus.Text = FriendlyAccountError((ex as FirebaseAuthException)?.Code ?? string.Empty);
+            }
         }
         else
         {

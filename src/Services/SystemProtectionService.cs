@@ -12,7 +12,9 @@ public static class SystemProtectionService
     {
         try
         {
-            const string command = "Checkpoint-Computer -Description 'DALNELIO Optimizer' -RestorePointType 'MODIFY_SETTINGS'";
+            // Within a day of the last restore point the cmdlet only warns and creates nothing;
+            // -WarningAction Stop turns that warning into an error, so the exit code is not 0.
+            const string command = "Checkpoint-Computer -Description 'DALNELIO Optimizer' -RestorePointType 'MODIFY_SETTINGS' -WarningAction Stop";
             // The runas verb needs UseShellExecute set to true to raise the elevation prompt, and
             // shell execution gives no redirected output, so only the exit code is read.
             var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -Command \"" + command + "\"")

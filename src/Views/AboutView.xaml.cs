@@ -121,7 +121,7 @@ public partial class AboutView : UserControl
         VersionLabel.Text = spanish ? "VERSIÓN" : "VERSION";
         ChannelText.Text = spanish ? "Canal estable • Windows x64" : "Stable channel • Windows x64";
         AccountLabel.Text = spanish ? "CUENTA" : "ACCOUNT";
-        AccountTitle.Text = "Cuenta DALNELIO";
+        AccountTitle.Text = spanish ? "Cuenta DALNELIO" : "DALNELIO Account";
         AccountDetail.Text = spanish ? "Consulta tu acceso en Configuración" : "Check your access in Settings";
         ShortcutLabel.Text = spanish ? "ATAJO" : "SHORTCUT";
         ShortcutText.Text = spanish ? "Mostrar u ocultar overlay" : "Show or hide the overlay";

@@ -52,9 +52,9 @@ public partial class AppsView : UserControl,IRefreshable
  void AppsGrid_SelectionChanged(object sender,SelectionChangedEventArgs e){selected=AppsGrid.SelectedItem as InstalledApp;residuals=Array.Empty<ResidualFolder>();ResidualList.ItemsSource=null;CleanupButton.IsEnabled=false;ResidualSummary.Text=LocalizationService.IsSpanish?"Selecciona limpieza completa para analizar.":"Select full cleanup to scan.";if(selected==null){UninstallButton.IsEnabled=false;return;}SelectedName.Text=selected.Name;SelectedMeta.Text=$"{selected.Publisher}  •  {selected.Version}  •  {selected.Kind}  •  {selected.SizeText}";SelectedPath.Text=selected.LocationText;UninstallButton.IsEnabled=true;}
  /// <summary>
  /// The summary counts only the bytes of deletable items. Cleanup stays disabled after a manual
- /// scan.
+ /// scan. A scan that ends after another app was selected is dropped.
  /// </summary>
- async void ScanResiduals_Click(object sender,RoutedEventArgs e){if(selected==null)return;ResidualSummary.Text=LocalizationService.IsSpanish?"Analizando carpetas, inicio, tareas y componentes asociados…":"Scanning associated folders, startup entries, tasks and components…";residuals=await Task.Run(()=>service.FindResidualFolders(selected));ResidualList.ItemsSource=residuals;CleanupButton.IsEnabled=false;var total=residuals.Where(item=>item.CanDelete).Sum(item=>item.Bytes);var reportOnly=residuals.Count(item=>!item.CanDelete);ResidualSummary.Text=LocalizationService.IsSpanish?$"{residuals.Count} elementos • {FormatBytes(total)} seleccionables • {reportOnly} solo informativos":$"{residuals.Count} items • {FormatBytes(total)} selectable • {reportOnly} report-only";}
+ async void ScanResiduals_Click(object sender,RoutedEventArgs e){if(selected==null)return;var app=selected;ResidualSummary.Text=LocalizationService.IsSpanish?"Analizando carpetas, inicio, tareas y componentes asociados…":"Scanning associated folders, startup entries, tasks and components…";var found=await Task.Run(()=>service.FindResidualFolders(app));if(app!=selected)return;residuals=found;ResidualList.ItemsSource=residuals;CleanupButton.IsEnabled=false;var total=residuals.Where(item=>item.CanDelete).Sum(item=>item.Bytes);var reportOnly=residuals.Count(item=>!item.CanDelete);ResidualSummary.Text=LocalizationService.IsSpanish?$"{residuals.Count} elementos • {FormatBytes(total)} seleccionables • {reportOnly} solo informativos":$"{residuals.Count} items • {FormatBytes(total)} selectable • {reportOnly} report-only";}
  /// <summary>
  /// The app is copied into a local before any awaits, so changing the selection during the dialogs
  /// or the uninstall does not change which app is removed. A Microsoft Store app in keep-data mode
@@ -78,8 +78,9 @@ bool stillInstalled=(await service.ReadInstalledAsync()).Any(item=>item.Id.Equal
 if(full&&!stillInstalled){residuals=await Task.Run(()=>service.FindResidualFolders(app));ResidualList.ItemsSource=residuals;CleanupButton.IsEnabled=residuals.Count>0;status(LocalizationService.IsSpanish?$"Desinstalación terminada • revisa {residuals.Count} residuos antes de eliminarlos":$"Uninstall finished • review {residuals.Count} residual items before deleting them");}
 else if(stillInstalled){status(LocalizationService.IsSpanish?"El desinstalador terminó, pero la aplicación continúa registrada; no se borraron residuos":"The uninstaller ended, but the app is still registered; residuals were not deleted");}
 else{status(LocalizationService.IsSpanish?"Aplicación desinstalada; datos adicionales conservados":"Application uninstalled; additional data preserved");}
- // Reloading drops the removed app from the grid.
- BusyProgress.Visibility=Visibility.Collapsed;await LoadAppsAsync();}
+ // Reloading drops the removed app from the grid and clears the selection; the removed app and
+ // its rescan are put back afterwards so its residuals can still be deleted.
+ BusyProgress.Visibility=Visibility.Collapsed;var found=residuals;await LoadAppsAsync();if(full&&!stillInstalled){selected=app;residuals=found;ResidualList.ItemsSource=found;CleanupButton.IsEnabled=found.Count>0;}}
  /// <summary>
  /// Committing the cell and then the row pushes any pending checkbox edit into IsSelected before
  /// the selection is read. Items that cannot be deleted are always left out.
@@ -99,7 +100,7 @@ CleanupButton.IsEnabled=residuals.Count>0;}
  /// <summary>
  /// Unlike the manual scan, this total includes the bytes of report-only items.
  /// </summary>
- async Task ScanForModeAsync(){residuals=await Task.Run(()=>service.FindResidualFolders(selected!));ResidualList.ItemsSource=residuals;ResidualSummary.Text=$"{residuals.Count} • {FormatBytes(residuals.Sum(item=>item.Bytes))}";}
+ async Task ScanForModeAsync(){var app=selected!;var found=await Task.Run(()=>service.FindResidualFolders(app));if(app!=selected)return;residuals=found;ResidualList.ItemsSource=residuals;ResidualSummary.Text=$"{residuals.Count} • {FormatBytes(residuals.Sum(item=>item.Bytes))}";}
  async void Refresh_Click(object sender,RoutedEventArgs e)=>await LoadAppsAsync();
  /// <summary>
  /// At 1 GiB or more the size shows in GB with two decimals, so 1610612736 becomes "1.50 GB". Below

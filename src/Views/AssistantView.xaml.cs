@@ -7,6 +7,7 @@
  */
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -65,9 +66,9 @@ public partial class AssistantView : UserControl
     private async void Ram_Click(object sender, RoutedEventArgs e) => await ShowAsync("ram");
     /// <summary>
     /// Text is passed untrimmed; ShowAsync drops whitespace-only input and trims before the remote
-    /// call.
+    /// call. The hint shown before the box is first focused is not a question and passes as blank.
     /// </summary>
-    private async void Ask_Click(object sender, RoutedEventArgs e) => await ShowAsync(QuestionBox.Text);
+    private async void Ask_Click(object sender, RoutedEventArgs e) => await ShowAsync(placeholder ? string.Empty : QuestionBox.Text);
 
     private async void QuestionBox_KeyDown(object sender, KeyEventArgs e)
     {
@@ -157,14 +158,14 @@ public partial class AssistantView : UserControl
 
     /// <summary>
     /// Returns the first branch whose keywords occur as substrings of the lowercased question, so
-    /// branch order settles overlaps. For example, "fps drops in programs" contains "ms" inside
-    /// "programs" and gets the latency answer, not the frame-rate one.
+    /// branch order settles overlaps. "ms" counts only as a unit, alone or after a number, so
+    /// "fps drops in programs" gets the frame-rate answer, not the latency one.
     /// </summary>
     private static string BuildLocalAnswer(string question, TelemetrySnapshot snapshot, bool spanish)
     {
         string query = question.Trim().ToLowerInvariant();
 
-        if (query.Contains("ping") || query.Contains("latenc") || query.Contains("ms"))
+        if (query.Contains("ping") || query.Contains("latenc") || Regex.IsMatch(query, @"(?<![a-z])ms\b"))
             return spanish
                 ? "El ping de red es solo una etapa. El frame time, la cola de renderizado, la pantalla, el USB y la latencia DPC también influyen. Compara frame time con jitter y pérdida; cambiar DNS no reduce una ruta de juego ya establecida."
                 : "Network ping is only one stage. Frame time, the render queue, display, USB handling and DPC latency also affect responsiveness. Compare frame time with jitter and packet loss; changing DNS does not lower an established game route.";

@@ -141,7 +141,7 @@ public partial class DashboardView : UserControl
  /// The process is not awaited, so the success text only means ipconfig launched; the catch covers
  /// launch failures only.
  /// </summary>
- void FlushDns_Click(object sender,RoutedEventArgs e){try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ipconfig","/flushdns"){UseShellExecute=false,CreateNoWindow=true});status(LocalizationService.IsSpanish?"Se vació la caché del resolvedor DNS":"DNS resolver cache flushed");}catch{status(LocalizationService.IsSpanish?"No se pudo vaciar la caché DNS":"DNS cache could not be flushed");}}
+ void FlushDns_Click(object sender,RoutedEventArgs e){try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ipconfig","/flushdns"){UseShellExecute=false,CreateNoWindow=true})?.Dispose();status(LocalizationService.IsSpanish?"Se vació la caché del resolvedor DNS":"DNS resolver cache flushed");}catch{status(LocalizationService.IsSpanish?"No se pudo vaciar la caché DNS":"DNS cache could not be flushed");}}
  void Rollback_Click(object sender,RoutedEventArgs e)=>navigate("rollback");
  /// <summary>
  /// The profiles card routes to the "game" key, not "profiles".

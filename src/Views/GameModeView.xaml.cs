@@ -429,7 +429,11 @@ public partial class GameModeView : UserControl, IDisposable
         SetEditorEnabled(false);
         if (refreshPathButton is not null)
             refreshPathButton.IsEnabled = true;
-        selectedExecutable = await Task.Run(() => gameLibrary.ResolveExecutable(game));
+        var executable = await Task.Run(() => gameLibrary.ResolveExecutable(game));
+        // A game clicked meanwhile owns the editor, so this older result is dropped.
+        if (selectedGame != game)
+            return;
+        selectedExecutable = executable;
         bool editable = !string.IsNullOrWhiteSpace(selectedExecutable);
         SetEditorEnabled(editable);
         GameCapabilityText.Text = editable

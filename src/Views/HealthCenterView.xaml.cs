@@ -170,6 +170,12 @@ public partial class HealthCenterView : UserControl, IRefreshable, IDisposable
             // MonitorAsync returns.
             StabilityText.Text = T("Capture cancelled; no conclusion was saved.");
         }
+        catch (Exception ex)
+        {
+            // Any other failure, such as a sensor read, is shown instead of leaving this async
+            // void handler; the stability field keeps its previous value here as well.
+            status((LocalizationService.IsSpanish ? "No se pudo completar la captura de estabilidad: " : "The stability capture could not be completed: ") + ex.Message);
+        }
         finally
         {
             // Clearing the field here is what lets the next click start a new capture.

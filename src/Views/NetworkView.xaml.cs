@@ -107,6 +107,10 @@ public partial class NetworkView : UserControl
             // internet or lookup times show a text note instead of a number.
             PingValue.Text = $"{result.Ping:0.0} ms"; JitterValue.Text = $"{result.Jitter:0.0} ms"; LossValue.Text = $"{result.Loss:0.0} %"; DnsValue.Text = result.DnsName; DnsPing.Text = $"{result.DnsPing:0} ms"; RouterValue.Text = result.GatewayPing is null ? (LocalizationService.IsSpanish ? "Sin respuesta ICMP" : "No ICMP reply") : $"{result.GatewayPing:0.0} ms"; InternetValue.Text = result.TcpInternetPing is null ? (LocalizationService.IsSpanish ? "Sin conexión medible" : "No measurable connection") : $"{result.TcpInternetPing:0.0} ms"; ResolverValue.Text = result.DnsLookupTime is null ? (LocalizationService.IsSpanish ? "Consulta no disponible" : "Lookup unavailable") : $"{result.DnsLookupTime:0.0} ms"; PingStatus.Text = result.Ping < 30 ? (LocalizationService.IsSpanish ? "EXCELENTE" : "EXCELLENT") : result.Ping < 60 ? (LocalizationService.IsSpanish ? "BUENO" : "GOOD") : (LocalizationService.IsSpanish ? "ALTO" : "HIGH"); PingStatus.Foreground = result.Ping < 30 ? (Brush)FindResource("GreenBrush") : result.Ping < 60 ? (Brush)FindResource("AmberBrush") : (Brush)FindResource("RedBrush"); status(LocalizationService.IsSpanish ? $"Prueba completa — {result.Ping:0.0} ms de ping, {result.Jitter:0.0} ms de jitter" : $"Network test complete — {result.Ping:0.0} ms ping, {result.Jitter:0.0} ms jitter");
         }
+        catch (Exception ex)
+        {
+            status((LocalizationService.IsSpanish ? "No se pudo completar el diagnóstico de red: " : "The network diagnostic could not be completed: ") + ex.Message);
+        }
         finally
         {
             // Runs whether the test succeeds or throws, so the button is never left disabled.
@@ -158,6 +162,11 @@ public partial class NetworkView : UserControl
             GameRouteResults.ItemsSource = result.Samples.Select(sample => new { sample.Endpoint, PingLabel = sample.PingMs is null ? "—" : $"{sample.PingMs:0.0} ms", State = LocalizationService.IsSpanish ? sample.State.Replace("Measured ICMP", "ICMP medido").Replace("Measured TCP fallback", "TCP alternativo medido").Replace("ICMP blocked", "ICMP bloqueado") : sample.State }).ToArray();
             RouteValue.Text = result.Samples.Count == 0 ? (LocalizationService.IsSpanish ? "Sin ruta medible" : "No measurable route") : $"{result.Samples.Count} endpoints";
             if (!live) status(result.Samples.Count > 0 ? (LocalizationService.IsSpanish ? $"{result.Samples.Count} rutas activas encontradas" : $"Found {result.Samples.Count} active routes") : (LocalizationService.IsSpanish ? "Aún no hay rutas medibles" : "No measurable routes yet"));
+        }
+        catch (Exception ex)
+        {
+            // A probe that fails, on a click or a live tick, is reported; live refreshes go on.
+            status((LocalizationService.IsSpanish ? "No se pudo medir la ruta del juego: " : "The game route could not be measured: ") + ex.Message);
         }
         finally
         {

@@ -220,7 +220,7 @@ public partial class ToolsView : UserControl, IDisposable
     {
         // Shell execution lets Windows resolve URIs, settings pages and .msc files through their
         // associations.
-        try { Process.Start(new ProcessStartInfo(file) { UseShellExecute = true }); status(LocalizationService.IsSpanish ? $"Se abrió {file}" : $"Opened {file}"); }
+        try { Process.Start(new ProcessStartInfo(file) { UseShellExecute = true })?.Dispose(); status(LocalizationService.IsSpanish ? $"Se abrió {file}" : $"Opened {file}"); }
         catch { status(LocalizationService.IsSpanish ? $"No se pudo abrir {file}" : $"Could not open {file}"); }
     }
 
