@@ -250,6 +250,12 @@ public partial class OnboardingWindow : Window
             ActivationStatus.Foreground = new SolidColorBrush(Color.FromRgb(255, 133, 133));
             ActivationStatus.Text = FriendlyActivationError(ex.Code);
         }
+        catch (Exception)
+        {
+            // A network failure shows the generic activation error instead of leaving this handler.
+            ActivationStatus.Foreground = new SolidColorBrush(Color.FromRgb(255, 133, 133));
+            ActivationStatus.Text = FriendlyActivationError(string.Empty);
+        }
         finally
         {
             activationBusy = false;
