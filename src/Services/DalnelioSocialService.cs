@@ -85,7 +85,7 @@ public sealed class DalnelioSocialService
             structuredQuery = new
             {
                 from = new[] { new { collectionId = "public_profiles" } },
-                where = new { fieldFilter = new { field = new { fieldPath = byPublicId ? "publicId" : "handle" }, op = "EQUAL", value = S(byPublicId ? trimmed.ToUpperInvariant() : NormalizeHandle(trimmed)) } },
+                where = EqualTo(byPublicId ? "publicId" : "handle", byPublicId ? trimmed.ToUpperInvariant() : NormalizeHandle(trimmed)),
                 limit = 1
             }
         };

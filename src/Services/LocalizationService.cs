@@ -5,7 +5,8 @@
  * text, content, tooltips, headers and list or grid column headers through T. Before each rewrite,
  * the untranslated string is stashed on the object itself in a private attached property. Every
  * later call therefore translates from that stored original, never from whichever language is on
- * screen, until code sets another text, which becomes the new original. T can also be called directly for text that code builds at run time.
+ * screen, until code sets another text, which becomes the new original. T can also be called
+ * directly for text that code builds at run time.
  */
 using System;
 using System.Collections.Generic;
@@ -27,9 +28,10 @@ public static class LocalizationService
     /// <summary>
     /// Holds the text an object showed the first time the walk saw it, before any translation, or
     /// the text that code set on it since. It is set on TextBlocks, prompt TextBoxes,
-    /// string-content controls and GridView or DataGrid columns. No object is more than one of these, so one property serves all of them. It is
-    /// registered without metadata, so an object that has never been visited reads back null. The
-    /// walk treats that null as "use the current value as the original".
+    /// string-content controls and GridView or DataGrid columns. No object is more than one of
+    /// these, so one property serves all of them. It is registered without metadata, so an object
+    /// that has never been visited reads back null. The walk treats that null as "use the current
+    /// value as the original".
     /// </summary>
     private static readonly DependencyProperty OriginalTextProperty =
         DependencyProperty.RegisterAttached("OriginalText", typeof(string), typeof(LocalizationService));

@@ -3,8 +3,9 @@
  * friend_requests are kept in memory and really read, written and queried: GET of one document,
  * PATCH that replaces every field or, with updateMask.fieldPaths, only the named ones (creating the
  * document when missing), and runQuery with one EQUAL fieldFilter, or an AND of several, and a
- * limit, in document-name order. Licence data is never served: documents under licenses and activation_codes are never
- * found, writing them is refused, and every commit is refused, so no licence can be granted here.
+ * limit, in document-name order. Licence data is never served: documents under licenses and
+ * activation_codes are never found, writing them is refused, and every commit is refused, so no
+ * licence can be granted here.
  */
 using System.Text.Json.Nodes;
 
@@ -81,9 +82,9 @@ public sealed class FirestoreDocuments
         var query = body["structuredQuery"] as JsonObject ?? throw Invalid("structuredQuery is required.");
         string collection = (string?)query["from"]?[0]?["collectionId"] ?? throw Invalid("from.collectionId is required.");
         var where = query["where"] as JsonObject ?? throw Invalid("where is required.");
-        var filters = where["compositeFilter"] is JsonObject composite
-            ? (string?)composite["op"] == "AND" ? composite["filters"]?.AsArray().Select(item => item?["fieldFilter"]).ToArray() ?? [] : throw Invalid("Only the AND composite is supported.")
-            : [where["fieldFilter"]];
+        var composite = where["compositeFilter"] as JsonObject;
+        if (composite is not null && (string?)composite["op"] != "AND") throw Invalid("Only the AND composite is supported.");
+        var filters = composite is null ? [where["fieldFilter"]] : composite["filters"]?.AsArray().Select(item => item?["fieldFilter"]).ToArray() ?? [];
         var conditions = filters.Select(filter =>
         {
             if (filter is not JsonObject || (string?)filter["op"] != "EQUAL") throw Invalid("Only EQUAL fieldFilters are supported.");
