@@ -10,8 +10,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using LibreHardwareMonitor.Hardware;
-using CounterCategory = System.Diagnostics.PerformanceCounterCategory;
-using CounterInstance = System.Diagnostics.PerformanceCounter;
 
 namespace LanveZa.BridaLio.Services;
 
@@ -194,7 +192,7 @@ public sealed class TelemetryService : IDisposable
         {
             // Builds a fresh set of per-engine utilization counters and swaps it in; called at
             // start and every 30 samples so newly appearing instances are picked up.
-            var category = new CounterCategory("GPU Engine");
+            var category = new PerformanceCounterCategory("GPU Engine");
             var instances = category.GetInstanceNames()
                 .Where(name => name.Contains("engtype_", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
@@ -209,7 +207,7 @@ public sealed class TelemetryService : IDisposable
                 // An instance name containing "_phys_0_eng_3_" yields the grouping key "0:3".
                 var match = Regex.Match(instance, @"_phys_(?<physical>\d+)_eng_(?<engine>\d+)_", RegexOptions.IgnoreCase);
                 if (counterName is null || !match.Success) continue;
-                var counter = new CounterInstance(category.CategoryName, counterName, instance, true);
+                var counter = new PerformanceCounter(category.CategoryName, counterName, instance, true);
                 // Primed before it is published, so its first read in Update is not a baseline
                 // read.
                 TryNext(counter);
@@ -231,9 +229,9 @@ public sealed class TelemetryService : IDisposable
         // Counts every sample, including failed ones, and drives the 30-sample GPU counter
         // refresh.
         sampleNumber++;
-        // NaN temperature means no sensor; the Power variables receive clock readings below.
-        double cpuLoad = 0, cpuTemp = double.NaN, cpuPower = 0;
-        double gpuLoad = 0, gpuTemp = double.NaN, gpuPower = 0;
+        // NaN temperature means no sensor.
+        double cpuLoad = 0, cpuTemp = double.NaN, cpuClock = 0;
+        double gpuLoad = 0, gpuTemp = double.NaN, gpuClock = 0;
         string cpuName = fallbackCpuName, gpuName = fallbackGpuName;
 
         if (opened)
@@ -253,14 +251,14 @@ public sealed class TelemetryService : IDisposable
                         // that type, then keeps the earlier value.
                         cpuLoad = Sensor(hardware, SensorType.Load, "CPU Total") ?? Sensor(hardware, SensorType.Load) ?? cpuLoad;
                         cpuTemp = Sensor(hardware, SensorType.Temperature, "CPU Package") ?? Sensor(hardware, SensorType.Temperature) ?? cpuTemp;
-                        cpuPower = Sensor(hardware, SensorType.Clock, "Core #1") ?? Sensor(hardware, SensorType.Clock) ?? cpuPower;
+                        cpuClock = Sensor(hardware, SensorType.Clock, "Core #1") ?? Sensor(hardware, SensorType.Clock) ?? cpuClock;
                     }
                     if (hardware.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel)
                     {
                         gpuName = hardware.Name;
                         gpuLoad = Sensor(hardware, SensorType.Load, "GPU Core") ?? Sensor(hardware, SensorType.Load) ?? gpuLoad;
                         gpuTemp = Sensor(hardware, SensorType.Temperature, "GPU Core") ?? Sensor(hardware, SensorType.Temperature) ?? gpuTemp;
-                        gpuPower = Sensor(hardware, SensorType.Clock, "GPU Core") ?? Sensor(hardware, SensorType.Clock) ?? gpuPower;
+                        gpuClock = Sensor(hardware, SensorType.Clock, "GPU Core") ?? Sensor(hardware, SensorType.Clock) ?? gpuClock;
                     }
                 }
             }
@@ -276,7 +274,7 @@ public sealed class TelemetryService : IDisposable
                 // positive frequency replaces the clock reading.
                 var cpuSample = cpuSampler.Sample();
                 nativeCpuLoad = cpuSample.Load;
-                if (cpuSample.Frequency is > 0) cpuPower = cpuSample.Frequency.Value;
+                if (cpuSample.Frequency is > 0) cpuClock = cpuSample.Frequency.Value;
             }
             catch { }
             try
@@ -318,7 +316,7 @@ public sealed class TelemetryService : IDisposable
         var processCount = processes.Length;
         foreach (var process in processes) process.Dispose();
 
-        Current = new TelemetrySnapshot(cpuLoad, cpuTemp, cpuPower, gpuLoad, gpuTemp, gpuPower, memory.UsedPercent, memory.UsedGb, memory.TotalGb,
+        Current = new TelemetrySnapshot(cpuLoad, cpuTemp, cpuClock, gpuLoad, gpuTemp, gpuClock, memory.UsedPercent, memory.UsedGb, memory.TotalGb,
             system?.UsedPercent ?? 0, system?.FreeGb ?? 0, drives, network.Download, network.Upload, processCount,
             TimeSpan.FromMilliseconds(Environment.TickCount64), cpuName, gpuName);
         Updated?.Invoke(this, Current);
@@ -327,7 +325,7 @@ public sealed class TelemetryService : IDisposable
     /// <summary>
     /// A failing counter reads as 0, so one broken instance does not abort the sample.
     /// </summary>
-    private static float TryNext(CounterInstance counter)
+    private static float TryNext(PerformanceCounter counter)
     {
         try { return counter.NextValue(); }
         catch { return 0; }
@@ -456,7 +454,7 @@ public sealed class TelemetryService : IDisposable
         catch { }
     }
 
-    private static IReadOnlyList<string> ReadCounterNames(CounterCategory category, string instance)
+    private static IReadOnlyList<string> ReadCounterNames(PerformanceCounterCategory category, string instance)
     {
         // Counters created only to read their names are disposed even if reading fails.
         var counters = category.GetCounters(instance);
@@ -543,7 +541,7 @@ public sealed class TelemetryService : IDisposable
 
     public IReadOnlyList<(string Name, int Id, double MemoryMb)> TopProcesses(int count = 8)
     {
-        var items = new List<(string, int, double)>();
+        var items = new List<(string Name, int Id, double MemoryMb)>();
         foreach (var process in Process.GetProcesses())
         {
             // Processes that exit or refuse access mid-read are skipped; working set is converted
@@ -552,7 +550,7 @@ public sealed class TelemetryService : IDisposable
             catch { }
             finally { process.Dispose(); }
         }
-        return items.OrderByDescending(item => item.Item3).Take(count).ToArray();
+        return items.OrderByDescending(item => item.MemoryMb).Take(count).ToArray();
     }
 
     private static TelemetrySnapshot Empty() => new(0, double.NaN, 0, 0, double.NaN, 0, 0, 0, 0, 0, 0, [], 0, 0, 0,
@@ -578,5 +576,5 @@ public sealed class TelemetryService : IDisposable
     /// <summary>
     /// EngineKey holds the "physical:engine" text Update groups by.
     /// </summary>
-    private sealed record GpuCounter(string EngineKey, CounterInstance Counter);
+    private sealed record GpuCounter(string EngineKey, PerformanceCounter Counter);
 }
