@@ -83,7 +83,6 @@ public partial class OnboardingWindow : Window
         {
             NameBox.Focus();
         }
-        await Task.CompletedTask;
     }
 
     private async void CreateAccount_Click(object sender, RoutedEventArgs e)

@@ -23,8 +23,7 @@ public sealed class GameTile
         Artwork = artwork?.Source;
         // Cropping needs pixel sizes, so only cover art that is a BitmapSource is cropped; any
         // other source is used uncropped.
-        ImageSource? square = artwork is { IsCover: true } && artwork.Source is BitmapSource cover ? CropSquare(cover) : artwork?.Source;
-        Icon = square;
+        Icon = artwork is { IsCover: true } && artwork.Source is BitmapSource cover ? CropSquare(cover) : artwork?.Source;
         ArtworkStretch = artwork?.IsCover == true ? System.Windows.Media.Stretch.UniformToFill : System.Windows.Media.Stretch.Uniform;
     }
 

@@ -838,7 +838,7 @@ public static class LocalizationService
             // never mixes with the content original. For a Button with Content "Run" and tooltip
             // "Run baseline test", the two keys are stored separately. Content becomes "Ejecutar"
             // and the tooltip becomes "Ejecutar prueba base".
-            var key = (string?)(element.GetValue(OriginalToolTipProperty) as string ?? tooltip);
+            var key = element.GetValue(OriginalToolTipProperty) as string ?? tooltip;
             // On the first visit this records the tooltip original; later visits rewrite the same
             // string.
             element.SetValue(OriginalToolTipProperty, key);
@@ -851,16 +851,16 @@ public static class LocalizationService
         // TabItem. Header strings on HeaderedItemsControl types such as MenuItem or TreeViewItem
         // do not pass this test. These controls are also ContentControls, so the content block
         // above has already translated a string Content on this same node.
-        if (node is HeaderedContentControl header && header.Header is string headerText)
+        if (node is HeaderedContentControl headeredControl && headeredControl.Header is string headerText)
         {
             // Key from OriginalHeader, falling back to the header now shown on the first visit. A
             // header "Settings" becomes "Configuración" in Spanish and returns to "Settings" in
             // English.
-            var key = (string?)(header.GetValue(OriginalHeaderProperty) as string ?? headerText);
+            var key = headeredControl.GetValue(OriginalHeaderProperty) as string ?? headerText;
             // Stored on the control itself, separate from OriginalText, which may already hold the
             // Content original for this same node.
-            header.SetValue(OriginalHeaderProperty, key);
-            header.Header = T(key);
+            headeredControl.SetValue(OriginalHeaderProperty, key);
+            headeredControl.Header = T(key);
         }
 
         // GridViewColumns are not reached by the tree walk themselves, so their headers are

@@ -1,9 +1,6 @@
 /*
  * Carries one run's tallies as an immutable, value-compared record.
  */
-using System.Buffers;
-using Microsoft.Win32;
-
 namespace LanveZa.BridaLio.Services;
 
 /// <summary>

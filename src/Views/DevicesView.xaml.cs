@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using LanveZa.BridaLio.Services;
-using LanveZa.BridaLio.Views;
 
 namespace LanveZa.BridaLio.Views;
 

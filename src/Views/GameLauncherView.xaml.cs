@@ -8,7 +8,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using LanveZa.BridaLio.Services;
-using LanveZa.BridaLio.Views;
 using Microsoft.Win32;
 
 namespace LanveZa.BridaLio.Views;
