@@ -15,13 +15,13 @@ public static class MonochromeTheme
     private static readonly Brush Background = Frozen("#0A0A0A");
     private static readonly Brush Surface = Frozen("#141414");
     private static readonly Brush ControlBrush = Frozen("#1E1E1E");
-    private static readonly Brush Border = Frozen("#333333");
-    private static readonly Brush Text = Frozen("#F2F2F2");
+    private static readonly Brush BorderBrush = Frozen("#333333");
+    private static readonly Brush TextBrush = Frozen("#F2F2F2");
 
     public static void Apply(Window window)
     {
         window.Background = Background;
-        window.Foreground = Text;
+        window.Foreground = TextBrush;
         Add(window, typeof(Button), ControlBrush, new Thickness(12, 6, 12, 6));
         Add(window, typeof(ToggleButton), ControlBrush, new Thickness(12, 6, 12, 6));
         Add(window, typeof(TextBox), Surface, new Thickness(6, 4, 6, 4));
@@ -39,8 +39,8 @@ public static class MonochromeTheme
         if (window.Resources.Contains(type)) return;
         var style = new Style(type);
         style.Setters.Add(new Setter(Control.BackgroundProperty, background));
-        style.Setters.Add(new Setter(Control.ForegroundProperty, Text));
-        style.Setters.Add(new Setter(Control.BorderBrushProperty, Border));
+        style.Setters.Add(new Setter(Control.ForegroundProperty, TextBrush));
+        style.Setters.Add(new Setter(Control.BorderBrushProperty, BorderBrush));
         style.Setters.Add(new Setter(Control.PaddingProperty, padding));
         window.Resources[type] = style;
     }

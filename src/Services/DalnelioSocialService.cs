@@ -123,7 +123,7 @@ public sealed class DalnelioSocialService
         var result = new List<FriendRequestInfo>();
         // The query asks only for pending requests, so accepted ones never count toward the limit
         // of 50. The request ID is the last path segment of the document name.
-        foreach (var item in doc.RootElement.EnumerateArray()) if (item.TryGetProperty("document", out var document)) { var f = document.GetProperty("fields"); var status = Read(f, "status"); if (status == "pending") result.Add(new(document.GetProperty("name").GetString()?.Split('/').Last() ?? "", Read(f, "senderUid"), Read(f, "senderName"), status)); }
+        foreach (var item in doc.RootElement.EnumerateArray()) if (item.TryGetProperty("document", out var document)) { var fields = document.GetProperty("fields"); var status = Read(fields, "status"); if (status == "pending") result.Add(new(document.GetProperty("name").GetString()?.Split('/').Last() ?? "", Read(fields, "senderUid"), Read(fields, "senderName"), status)); }
         return result;
     }
     public async Task AcceptAsync(FriendRequestInfo request, CancellationToken token = default)
@@ -156,16 +156,16 @@ public sealed class DalnelioSocialService
     private static bool ReadBool(JsonElement fields, string name) => fields.TryGetProperty(name, out var v) && v.TryGetProperty("booleanValue", out var b) && b.GetBoolean();
     private static PublicDalnelioProfile ParseProfile(JsonElement document)
     {
-        var f = document.GetProperty("fields");
-        var uid = Read(f, "uid");
-        var publicId = Read(f, "publicId");
+        var fields = document.GetProperty("fields");
+        var uid = Read(fields, "uid");
+        var publicId = Read(fields, "publicId");
         // A blank stored publicId falls back to the ID derived from the UID.
-        return new(uid, Read(f, "handle"), Read(f, "displayName"), Read(f, "bio"), Read(f, "avatarData"), Read(f, "cpu"), Read(f, "gpu"), Read(f, "ram"), Read(f, "activeProfile"), ReadBool(f, "discoverable"), string.IsNullOrWhiteSpace(publicId) ? PublicIdFor(uid) : publicId);
+        return new(uid, Read(fields, "handle"), Read(fields, "displayName"), Read(fields, "bio"), Read(fields, "avatarData"), Read(fields, "cpu"), Read(fields, "gpu"), Read(fields, "ram"), Read(fields, "activeProfile"), ReadBool(fields, "discoverable"), string.IsNullOrWhiteSpace(publicId) ? PublicIdFor(uid) : publicId);
     }
-    private static async Task<JsonDocument> SendAsync(HttpMethod method, string url, object body, string tokenValue, CancellationToken token)
+    private static async Task<JsonDocument> SendAsync(HttpMethod method, string url, object body, string idToken, CancellationToken token)
     {
         using var request = new HttpRequestMessage(method, url) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenValue);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
         using var response = await Client.SendAsync(request, token);
         // The body is read before the status check, but a failure reports only the status code. An
         // empty successful body parses as an empty object.

@@ -42,8 +42,8 @@ public static class DeviceService
 
         try
         {
-            using var controllers = new ManagementObjectSearcher("SELECT Name, Manufacturer, Status, DeviceID, PNPClass FROM Win32_PnPEntity WHERE PNPClass='HIDClass'");
-            foreach (var device in controllers.Get())
+            using var hidDevices = new ManagementObjectSearcher("SELECT Name, Manufacturer, Status, DeviceID, PNPClass FROM Win32_PnPEntity WHERE PNPClass='HIDClass'");
+            foreach (var device in hidDevices.Get())
             {
                 string name = device["Name"]?.ToString() ?? string.Empty;
                 // The name check also covers keyboards and mice added earlier, so a device listed

@@ -58,7 +58,7 @@ public sealed class SystemHealthService
         Add(findings, TemperatureLevel(snapshot.GpuTemperature, 88, 78), "GPU temperature",
             TemperatureTitle(snapshot.GpuTemperature, "GPU"), TemperatureText(snapshot.GpuTemperature),
             "Compare temperature and clock while the game is running.");
-        // Disk thresholds traced: 8 GB free is Risk, 15 GB is Attention, 30 GB is Correct; the
+        // Example: 8 GB free is Risk, 15 GB is Attention, 30 GB is Correct; the
         // title changes only at 25.
         Add(findings, snapshot.DiskFreeGb < 10 ? HealthLevel.Risk : snapshot.DiskFreeGb < 25 ? HealthLevel.Attention : HealthLevel.Correct,
             "Storage", snapshot.DiskFreeGb < 25 ? "System drive space is limited" : "System drive has free space",
@@ -270,15 +270,15 @@ public sealed class SystemHealthService
                 // empty, which ClassifyProcess treats as protected.
                 try { path = process.MainModule?.FileName ?? string.Empty; } catch { }
                 var classified = ClassifyProcess(path, process.SessionId);
-                var local = classified == "User application";
-                var displayCategory = local
+                var isUserApplication = classified == "User application";
+                var displayCategory = isUserApplication
                     ? LocalizationService.IsSpanish ? "Aplicación de usuario" : "User application"
                     : LocalizationService.IsSpanish ? "Windows / protegido" : "Windows / protected";
                 // CanClose requires a user application that is not this process and has a main
                 // window, so background user processes are listed but cannot be closed.
                 items.Add(new HealthProcess(process.Id, process.ProcessName, process.WorkingSet64 / 1024d / 1024d,
                     displayCategory,
-                    local && process.Id != Environment.ProcessId && process.MainWindowHandle != IntPtr.Zero));
+                    isUserApplication && process.Id != Environment.ProcessId && process.MainWindowHandle != IntPtr.Zero));
             }
             catch { }
             finally { process.Dispose(); }

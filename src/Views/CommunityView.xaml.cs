@@ -41,10 +41,10 @@ public partial class CommunityView : UserControl
     }
     private void LoadLocal()
     {
-        bool s = LocalizationService.IsSpanish;
+        bool spanish = LocalizationService.IsSpanish;
         // The Tag values are the only texts placed there; the boxes' Text comes from settings just
         // below.
-        NameBox.Tag = s ? "Nombre público" : "Public display name"; HandleBox.Tag = s ? "Identificador público" : "Public handle"; BioBox.Tag = s ? "Cuéntale a la comunidad sobre tu equipo" : "Tell the community about your setup"; SearchBox.Tag = s ? "Buscar por usuario o ID DALNELIO" : "Search by username or DALNELIO ID";
+        NameBox.Tag = spanish ? "Nombre público" : "Public display name"; HandleBox.Tag = spanish ? "Identificador público" : "Public handle"; BioBox.Tag = spanish ? "Cuéntale a la comunidad sobre tu equipo" : "Tell the community about your setup"; SearchBox.Tag = spanish ? "Buscar por usuario o ID DALNELIO" : "Search by username or DALNELIO ID";
         NameBox.Text = settings.Current.UserName; HandleBox.Text = settings.Current.PublicHandle; BioBox.Text = settings.Current.ProfileBio; DiscoverableToggle.IsChecked = settings.Current.PublicProfileEnabled; HardwareToggle.IsChecked = settings.Current.ShareHardware; AvatarInitial.Text = Initials(NameBox.Text); SetAvatar(AvatarPreview, AvatarInitial, settings.Current.AvatarPath);
     }
     private async void Save_Click(object sender, RoutedEventArgs e)
@@ -130,9 +130,9 @@ public partial class CommunityView : UserControl
         // The scale fits the longer side within 256 pixels and never enlarges: a 1024×768 image
         // gets 0.25 and becomes 256×192, while a 200×100 image gets 1.0 and is kept as it is.
         double ratio = Math.Min(1.0, 256.0 / Math.Max(frame.PixelWidth, frame.PixelHeight));
-        BitmapSource square = ratio < 1.0 ? new TransformedBitmap(frame, new ScaleTransform(ratio, ratio)) : frame;
+        BitmapSource scaled = ratio < 1.0 ? new TransformedBitmap(frame, new ScaleTransform(ratio, ratio)) : frame;
         var encoder = new JpegBitmapEncoder { QualityLevel = 78 };
-        encoder.Frames.Add(BitmapFrame.Create(square));
+        encoder.Frames.Add(BitmapFrame.Create(scaled));
         using var memory = new MemoryStream();
         encoder.Save(memory);
         // The size limit applies to the encoded JPEG bytes; the exception is caught in
@@ -169,7 +169,7 @@ public partial class CommunityView : UserControl
         {
             // Returns the first non-blank value of the property and null on any query failure, so
             // one failed query does not stop the others.
-            try { using var s = new ManagementObjectSearcher(query); return s.Get().Cast<ManagementObject>().Select(item => item[property]?.ToString()).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)); }
+            try { using var searcher = new ManagementObjectSearcher(query); return searcher.Get().Cast<ManagementObject>().Select(item => item[property]?.ToString()).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)); }
             catch { return null; }
         }
         string? cpu = Read("SELECT Name FROM Win32_Processor", "Name"), gpu = Read("SELECT Name FROM Win32_VideoController", "Name"), ram = Read("SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem", "TotalVisibleMemorySize");

@@ -46,11 +46,11 @@ public partial class DashboardView : UserControl
  }
  public void RefreshGreeting()
  {
-  var h=DateTime.Now.Hour;
-  // The cutoffs differ by language. At hour 18 the Spanish branch takes h<19 and shows the
-  // afternoon greeting, while the English branch fails h<18 and shows the evening one.
-  var g=LocalizationService.IsSpanish ? (h<12?"Buenos días":h<19?"Buenas tardes":"Buenas noches") : (h<12?"Good morning":h<18?"Good afternoon":"Good evening");
-  GreetingText.Text=g+", "+settings.Current.UserName+".";
+  var hour=DateTime.Now.Hour;
+  // The cutoffs differ by language. At hour 18 the Spanish branch takes hour<19 and shows the
+  // afternoon greeting, while the English branch fails hour<18 and shows the evening one.
+  var greeting=LocalizationService.IsSpanish ? (hour<12?"Buenos días":hour<19?"Buenas tardes":"Buenas noches") : (hour<12?"Good morning":hour<18?"Good afternoon":"Good evening");
+  GreetingText.Text=greeting+", "+settings.Current.UserName+".";
   RefreshActiveProfile();
  }
 
@@ -64,49 +64,49 @@ public partial class DashboardView : UserControl
  {
   // Matching ignores case, and any unrecognised value falls through to the Balanced texts.
   var profile=settings.Current.ActiveProfile.ToLowerInvariant();
-  var sp=LocalizationService.IsSpanish;
+  var spanish=LocalizationService.IsSpanish;
   ActiveProfileText.Text=profile switch
   {
    "gaming"=>"Gaming",
-   "advanced"=>sp?"Avanzado":"Advanced",
-   "office"=>sp?"Oficina":"Office",
+   "advanced"=>spanish?"Avanzado":"Advanced",
+   "office"=>spanish?"Oficina":"Office",
    "experimental"=>"Experimental",
-   _=>sp?"Equilibrado":"Balanced"
+   _=>spanish?"Equilibrado":"Balanced"
   };
   ActiveProfileDescription.Text=profile switch
   {
-   "gaming"=>sp?"Modo Juego, captura desactivada y plan de alto rendimiento.":"Game Mode, capture disabled and high-performance power plan.",
-   "advanced"=>sp?"Gaming con entrada 1:1 y plan de alto rendimiento.":"Gaming with 1:1 input and high-performance power plan.",
-   "office"=>sp?"Comportamiento equilibrado para trabajo y multitarea.":"Balanced behavior for work and multitasking.",
-   "experimental"=>sp?"Ajustes compatibles ampliados con reversión activa.":"Expanded supported settings with active rollback.",
-   _=>sp?"Base segura y predecible para uso diario.":"Safe, predictable baseline for everyday use."
+   "gaming"=>spanish?"Modo Juego, captura desactivada y plan de alto rendimiento.":"Game Mode, capture disabled and high-performance power plan.",
+   "advanced"=>spanish?"Gaming con entrada 1:1 y plan de alto rendimiento.":"Gaming with 1:1 input and high-performance power plan.",
+   "office"=>spanish?"Comportamiento equilibrado para trabajo y multitarea.":"Balanced behavior for work and multitasking.",
+   "experimental"=>spanish?"Ajustes compatibles ampliados con reversión activa.":"Expanded supported settings with active rollback.",
+   _=>spanish?"Base segura y predecible para uso diario.":"Safe, predictable baseline for everyday use."
   };
   // Reflects only the auto-detect flag, independent of which profile is active.
-  ActiveProfileModeText.Text=settings.Current.AutoDetectGameProfiles?(sp?"AUTOMÁTICO":"AUTOMATIC"):(sp?"MANUAL":"MANUAL");
+  ActiveProfileModeText.Text=settings.Current.AutoDetectGameProfiles?(spanish?"AUTOMÁTICO":"AUTOMATIC"):(spanish?"MANUAL":"MANUAL");
  }
  /// <summary>
  /// Invoke blocks the telemetry thread until the whole render has finished on the UI thread.
  /// </summary>
  void Telemetry_Updated(object? sender,TelemetrySnapshot e)=>Dispatcher.Invoke(()=>Render(e));
- void Render(TelemetrySnapshot s)
+ void Render(TelemetrySnapshot snapshot)
  {
-  var tempSp=LocalizationService.IsSpanish ? "Temperatura no expuesta por Windows" : "Temperature not exposed by Windows";
-  var clockSp=LocalizationService.IsSpanish ? "Frecuencia —" : "Clock —";
+  var noTemperatureText=LocalizationService.IsSpanish ? "Temperatura no expuesta por Windows" : "Temperature not exposed by Windows";
+  var noClockText=LocalizationService.IsSpanish ? "Frecuencia —" : "Clock —";
   // A NaN temperature or a clock of zero or less means no reading, so fixed text is shown instead
   // of a number.
-  CpuValue.Text=$"{s.CpuLoad:0}%"; CpuTempText.Text=double.IsNaN(s.CpuTemperature)?tempSp:$"{s.CpuTemperature:0} °C"; CpuClockText.Text=s.CpuClock<=0?clockSp:$"{s.CpuClock:0} MHz"; CpuNameText.Text=s.CpuName;
-  GpuValue.Text=$"{s.GpuLoad:0}%"; GpuTempText.Text=double.IsNaN(s.GpuTemperature)?tempSp:$"{s.GpuTemperature:0} °C"; GpuClockText.Text=s.GpuClock<=0?clockSp:$"{s.GpuClock:0} MHz"; GpuNameText.Text=s.GpuName;
-  MemoryValue.Text=$"{s.MemoryLoad:0}%"; MemoryDetailText.Text=$"{s.UsedMemoryGb:0.0} / {s.TotalMemoryGb:0.0} GB";
-  NetworkValue.Text=$"{s.DownloadMbps:0.0} Mbps"; DownloadText.Text=$"{s.DownloadMbps:0.00} Mbps"; UploadText.Text=$"{s.UploadMbps:0.00} Mbps";
-  ProcessCountText.Text=LocalizationService.IsSpanish?$"{s.ProcessCount:N0} en ejecución":$"{s.ProcessCount:N0} running";
+  CpuValue.Text=$"{snapshot.CpuLoad:0}%"; CpuTempText.Text=double.IsNaN(snapshot.CpuTemperature)?noTemperatureText:$"{snapshot.CpuTemperature:0} °C"; CpuClockText.Text=snapshot.CpuClock<=0?noClockText:$"{snapshot.CpuClock:0} MHz"; CpuNameText.Text=snapshot.CpuName;
+  GpuValue.Text=$"{snapshot.GpuLoad:0}%"; GpuTempText.Text=double.IsNaN(snapshot.GpuTemperature)?noTemperatureText:$"{snapshot.GpuTemperature:0} °C"; GpuClockText.Text=snapshot.GpuClock<=0?noClockText:$"{snapshot.GpuClock:0} MHz"; GpuNameText.Text=snapshot.GpuName;
+  MemoryValue.Text=$"{snapshot.MemoryLoad:0}%"; MemoryDetailText.Text=$"{snapshot.UsedMemoryGb:0.0} / {snapshot.TotalMemoryGb:0.0} GB";
+  NetworkValue.Text=$"{snapshot.DownloadMbps:0.0} Mbps"; DownloadText.Text=$"{snapshot.DownloadMbps:0.00} Mbps"; UploadText.Text=$"{snapshot.UploadMbps:0.00} Mbps";
+  ProcessCountText.Text=LocalizationService.IsSpanish?$"{snapshot.ProcessCount:N0} en ejecución":$"{snapshot.ProcessCount:N0} running";
   // The score is 100 minus the worst of CPU, GPU and memory load; network is ignored. For example,
   // loads 35.6, 20 and 62.4 take the max 62.4, which rounds to 62 and gives a score of 38, shown
   // as moderate.
-  var score=Math.Clamp(100-(int)Math.Round(Math.Max(s.CpuLoad,Math.Max(s.GpuLoad,s.MemoryLoad))),0,100); ScoreValue.Text=score.ToString();
-  ScoreStateText.Text=LocalizationService.IsSpanish?(score>=50?"Buen margen disponible":score>=25?"Carga moderada detectada":"El sistema tiene carga elevada"):(score>=50?"Good live headroom":score>=25?"Moderate workload detected":"System under heavy load"); ScoreDetailText.Text=LocalizationService.IsSpanish?$"{s.ProcessCount:N0} procesos":$"{s.ProcessCount:N0} processes";
+  var score=Math.Clamp(100-(int)Math.Round(Math.Max(snapshot.CpuLoad,Math.Max(snapshot.GpuLoad,snapshot.MemoryLoad))),0,100); ScoreValue.Text=score.ToString();
+  ScoreStateText.Text=LocalizationService.IsSpanish?(score>=50?"Buen margen disponible":score>=25?"Carga moderada detectada":"El sistema tiene carga elevada"):(score>=50?"Good live headroom":score>=25?"Moderate workload detected":"System under heavy load"); ScoreDetailText.Text=LocalizationService.IsSpanish?$"{snapshot.ProcessCount:N0} procesos":$"{snapshot.ProcessCount:N0} processes";
   // Network is scaled so 20 Mbps fills the 0–100 axis. For example, 8 Mbps plots as 40, and 30
   // Mbps gives 150, which Add clamps to 100.
-  Add(cpu,s.CpuLoad); Add(gpu,s.GpuLoad); Add(ram,s.MemoryLoad); Add(network,Math.Min(s.DownloadMbps*5,100));
+  Add(cpu,snapshot.CpuLoad); Add(gpu,snapshot.GpuLoad); Add(ram,snapshot.MemoryLoad); Add(network,Math.Min(snapshot.DownloadMbps*5,100));
   // The anonymous property names Name, Pid and Memory must match the GridView DisplayMemberBinding
   // paths, or those columns show blank. The list is rebuilt on every render.
   ProcessList.ItemsSource=telemetry.TopProcesses(5).Select(p=>new{p.Name,Pid=p.Id,Memory=$"{p.MemoryMb:0} MB"}).ToArray();

@@ -36,40 +36,40 @@ public partial class MonitorView : UserControl
         {
             // Removing before adding keeps exactly one subscription, even if Loaded fires again
             // without an Unloaded in between.
-            telemetry.Updated -= Updated;
-            telemetry.Updated += Updated;
+            telemetry.Updated -= Telemetry_Updated;
+            telemetry.Updated += Telemetry_Updated;
             // Renders the current snapshot at once, so the view isn't blank until the next update
             // arrives.
             Render(telemetry.Current);
         };
         // Dropping the handler on unload stops rendering while hidden and releases the service's
         // reference to this view.
-        Unloaded += (_, _) => telemetry.Updated -= Updated;
+        Unloaded += (_, _) => telemetry.Updated -= Telemetry_Updated;
     }
 
     /// <summary>
     /// Invoke blocks the raising thread until the render has finished on the UI thread.
     /// </summary>
-    private void Updated(object? sender, TelemetrySnapshot e) => Dispatcher.Invoke(() => Render(e));
+    private void Telemetry_Updated(object? sender, TelemetrySnapshot e) => Dispatcher.Invoke(() => Render(e));
 
-    private void Render(TelemetrySnapshot s)
+    private void Render(TelemetrySnapshot snapshot)
     {
-        CpuTitle.Text = s.CpuName;
-        CpuValue.Text = $"{s.CpuLoad:0}%";
+        CpuTitle.Text = snapshot.CpuName;
+        CpuValue.Text = $"{snapshot.CpuLoad:0}%";
         // NaN marks a temperature the snapshot lacks. A clock of zero or below shows a dash
         // instead.
-        CpuTemp.Text = double.IsNaN(s.CpuTemperature) ? LocalizationService.T("Temperature not exposed by Windows") : $"{s.CpuTemperature:0} °C";
-        CpuClock.Text = s.CpuClock <= 0 ? "—" : $"{s.CpuClock:0} MHz";
-        GpuTitle.Text = s.GpuName;
-        GpuValue.Text = $"{s.GpuLoad:0}%";
-        GpuTemp.Text = double.IsNaN(s.GpuTemperature) ? LocalizationService.T("Sensor unavailable") : $"{s.GpuTemperature:0} °C";
-        GpuClock.Text = s.GpuClock <= 0 ? "—" : $"{s.GpuClock:0} MHz";
-        RamPercent.Text = $"{s.MemoryLoad:0}%";
-        RamDetail.Text = LocalizationService.IsSpanish ? $"{s.UsedMemoryGb:0.0} de {s.TotalMemoryGb:0.0} GB usados" : $"{s.UsedMemoryGb:0.0} of {s.TotalMemoryGb:0.0} GB used";
-        RamBar.Value = s.MemoryLoad;
+        CpuTemp.Text = double.IsNaN(snapshot.CpuTemperature) ? LocalizationService.T("Temperature not exposed by Windows") : $"{snapshot.CpuTemperature:0} °C";
+        CpuClock.Text = snapshot.CpuClock <= 0 ? "—" : $"{snapshot.CpuClock:0} MHz";
+        GpuTitle.Text = snapshot.GpuName;
+        GpuValue.Text = $"{snapshot.GpuLoad:0}%";
+        GpuTemp.Text = double.IsNaN(snapshot.GpuTemperature) ? LocalizationService.T("Sensor unavailable") : $"{snapshot.GpuTemperature:0} °C";
+        GpuClock.Text = snapshot.GpuClock <= 0 ? "—" : $"{snapshot.GpuClock:0} MHz";
+        RamPercent.Text = $"{snapshot.MemoryLoad:0}%";
+        RamDetail.Text = LocalizationService.IsSpanish ? $"{snapshot.UsedMemoryGb:0.0} de {snapshot.TotalMemoryGb:0.0} GB usados" : $"{snapshot.UsedMemoryGb:0.0} of {snapshot.TotalMemoryGb:0.0} GB used";
+        RamBar.Value = snapshot.MemoryLoad;
         // Each drive becomes an anonymous object whose property names match the XAML bindings, and
         // TrimEnd turns "C:\" into "C:". The array is rebuilt on every update.
-        DriveList.ItemsSource = s.Drives.Select(drive => new
+        DriveList.ItemsSource = snapshot.Drives.Select(drive => new
         {
             Name = drive.Name.TrimEnd('\\'),
             Label = $"{drive.Label} • {drive.Format}",
@@ -77,10 +77,10 @@ public partial class MonitorView : UserControl
             UsedText = $"{drive.UsedPercent:0}%",
             Detail = LocalizationService.IsSpanish ? $"{drive.FreeGb:0.0} GB libres de {drive.TotalGb:0.0}" : $"{drive.FreeGb:0.0} GB free of {drive.TotalGb:0.0}"
         }).ToArray();
-        NetworkDown.Text = $"↓ {s.DownloadMbps:0.00} Mbps";
-        NetworkUp.Text = $"↑ {s.UploadMbps:0.00} Mbps";
-        Add(cpu, s.CpuLoad);
-        Add(gpu, s.GpuLoad);
+        NetworkDown.Text = $"↓ {snapshot.DownloadMbps:0.00} Mbps";
+        NetworkUp.Text = $"↑ {snapshot.UploadMbps:0.00} Mbps";
+        Add(cpu, snapshot.CpuLoad);
+        Add(gpu, snapshot.GpuLoad);
     }
 
     private static void Configure(LiveChartsCore.SkiaSharpView.WPF.CartesianChart chart, ObservableCollection<double> values, string hex)

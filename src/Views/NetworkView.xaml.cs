@@ -54,11 +54,11 @@ public partial class NetworkView : UserControl
         InitializeComponent();
         this.status = status;
         this.rollback = rollback;
-        var cyan = SKColor.Parse("#E8E8E8");
+        var lineColor = SKColor.Parse("#E8E8E8");
         // One color drives the points, the stroke and the fill; the fill gradient runs from (0,0)
         // to (0,1), fading from alpha 90 at the top to alpha 2 at the bottom.
         LatencyChart.Series = new[] {
-            new LineSeries<double> { Values = samples, GeometrySize = 5, GeometryFill = new SolidColorPaint(cyan), GeometryStroke = null, Stroke = new SolidColorPaint(cyan) { StrokeThickness = 2.5f }, Fill = new LinearGradientPaint(new[] { cyan.WithAlpha(90), cyan.WithAlpha(2) }, new SKPoint(0,0), new SKPoint(0,1)), LineSmoothness = 0.45 }
+            new LineSeries<double> { Values = samples, GeometrySize = 5, GeometryFill = new SolidColorPaint(lineColor), GeometryStroke = null, Stroke = new SolidColorPaint(lineColor) { StrokeThickness = 2.5f }, Fill = new LinearGradientPaint(new[] { lineColor.WithAlpha(90), lineColor.WithAlpha(2) }, new SKPoint(0,0), new SKPoint(0,1)), LineSmoothness = 0.45 }
         };
         // Samples are only indexed, so the X axis carries no useful labels and is hidden.
         LatencyChart.XAxes = new[] { new Axis { IsVisible = false } };

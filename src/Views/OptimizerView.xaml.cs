@@ -145,8 +145,8 @@ public partial class OptimizerView : UserControl, IRefreshable
             {
                 // When the returned set's Gaming id is Guid.Empty, the HighPerformance scheme is
                 // activated instead. The group counts only if SetPowerPlan returns true.
-                var set = PowerPlanService.EnsureDalnelioPlans(settings);
-                if (rollback.SetPowerPlan("DALNELIO Power Gaming", set.Gaming == Guid.Empty ? PowerPlanService.HighPerformance : set.Gaming)) count++;
+                var plans = PowerPlanService.EnsureDalnelioPlans(settings);
+                if (rollback.SetPowerPlan("DALNELIO Power Gaming", plans.Gaming == Guid.Empty ? PowerPlanService.HighPerformance : plans.Gaming)) count++;
             }
             if (startup) { rollback.SetCurrentUser("Explorer startup", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Serialize", "StartupDelayInMSec", 0, RegistryValueKind.DWord); count++; }
             if (transparency) { rollback.SetCurrentUser("Transparency", "Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize", "EnableTransparency", 0, RegistryValueKind.DWord); count++; }
@@ -198,5 +198,5 @@ public partial class OptimizerView : UserControl, IRefreshable
     /// <summary>
     /// Passes the key "rollback" to the host's navigate callback.
     /// </summary>
-    private void Plan_Click(object sender, RoutedEventArgs e) => navigate("rollback");
+    private void Rollback_Click(object sender, RoutedEventArgs e) => navigate("rollback");
 }

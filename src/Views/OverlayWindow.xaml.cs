@@ -32,11 +32,11 @@ public partial class OverlayWindow : Window
         };
     }
 
-    public void Update(TelemetrySnapshot s)
+    public void Update(TelemetrySnapshot snapshot)
     {
-        PrimaryText.Text = $"CPU {s.CpuLoad:0}%  •  GPU {s.GpuLoad:0}%  •  RAM {s.MemoryLoad:0}%";
+        PrimaryText.Text = $"CPU {snapshot.CpuLoad:0}%  •  GPU {snapshot.GpuLoad:0}%  •  RAM {snapshot.MemoryLoad:0}%";
         // A temperature of zero or below is shown as N/D.
-        SecondaryText.Text = $"CPU {(s.CpuTemperature > 0 ? $"{s.CpuTemperature:0} °C" : "N/D")}  {s.CpuClock:0} MHz\nGPU {(s.GpuTemperature > 0 ? $"{s.GpuTemperature:0} °C" : "N/D")}  {s.GpuClock:0} MHz  •  ↓ {s.DownloadMbps:0.0} Mbps";
+        SecondaryText.Text = $"CPU {(snapshot.CpuTemperature > 0 ? $"{snapshot.CpuTemperature:0} °C" : "N/D")}  {snapshot.CpuClock:0} MHz\nGPU {(snapshot.GpuTemperature > 0 ? $"{snapshot.GpuTemperature:0} °C" : "N/D")}  {snapshot.GpuClock:0} MHz  •  ↓ {snapshot.DownloadMbps:0.0} Mbps";
         FrameText.Text = "FPS / frametime: N/D · proveedor compatible requerido";
     }
 }

@@ -87,11 +87,11 @@ public partial class ToolsView : UserControl, IDisposable
     /// Each button maps to a fixed command line; only the SFC, DISM and print-queue commands ask
     /// for elevation.
     /// </summary>
-    private async void FlushDns_Click(object s, RoutedEventArgs e) => await Run("ipconfig", "/flushdns", false);
-    private async void Sfc_Click(object s, RoutedEventArgs e) => await Run("sfc", "/scannow", true);
-    private async void Dism_Click(object s, RoutedEventArgs e) => await Run("DISM", "/Online /Cleanup-Image /CheckHealth", true);
-    private async void DismRestore_Click(object s, RoutedEventArgs e) => await Run("DISM", "/Online /Cleanup-Image /RestoreHealth", true);
-    private async void Spooler_Click(object s, RoutedEventArgs e)
+    private async void FlushDns_Click(object sender, RoutedEventArgs e) => await Run("ipconfig", "/flushdns", false);
+    private async void Sfc_Click(object sender, RoutedEventArgs e) => await Run("sfc", "/scannow", true);
+    private async void Dism_Click(object sender, RoutedEventArgs e) => await Run("DISM", "/Online /Cleanup-Image /CheckHealth", true);
+    private async void DismRestore_Click(object sender, RoutedEventArgs e) => await Run("DISM", "/Online /Cleanup-Image /RestoreHealth", true);
+    private async void Spooler_Click(object sender, RoutedEventArgs e)
     {
         // Nothing runs unless the user explicitly answers Yes, because queued print jobs are
         // deleted.
@@ -103,13 +103,13 @@ public partial class ToolsView : UserControl, IDisposable
     /// <summary>
     /// These only hand a target to the shell; nothing is awaited or checked beyond starting it.
     /// </summary>
-    private void Activation_Click(object s, RoutedEventArgs e) => Open("ms-settings:activation");
-    private void Office_Click(object s, RoutedEventArgs e) => Open("https://account.microsoft.com/services");
-    private void SpicetifyGuide_Click(object s, RoutedEventArgs e) => Open("https://spicetify.app/docs/advanced-usage/installation/");
-    private async void SpicetifyApply_Click(object s, RoutedEventArgs e) => await Run("spicetify.exe", "backup apply", false);
-    private async void SpicetifyRestore_Click(object s, RoutedEventArgs e) => await Run("spicetify.exe", "restore backup apply", false);
-    private void Resmon_Click(object s, RoutedEventArgs e) => Open("resmon.exe");
-    private void Services_Click(object s, RoutedEventArgs e) => Open("services.msc");
+    private void Activation_Click(object sender, RoutedEventArgs e) => Open("ms-settings:activation");
+    private void Office_Click(object sender, RoutedEventArgs e) => Open("https://account.microsoft.com/services");
+    private void SpicetifyGuide_Click(object sender, RoutedEventArgs e) => Open("https://spicetify.app/docs/advanced-usage/installation/");
+    private async void SpicetifyApply_Click(object sender, RoutedEventArgs e) => await Run("spicetify.exe", "backup apply", false);
+    private async void SpicetifyRestore_Click(object sender, RoutedEventArgs e) => await Run("spicetify.exe", "restore backup apply", false);
+    private void Resmon_Click(object sender, RoutedEventArgs e) => Open("resmon.exe");
+    private void Services_Click(object sender, RoutedEventArgs e) => Open("services.msc");
 
     private void Timer_Click(object sender, RoutedEventArgs e)
     {

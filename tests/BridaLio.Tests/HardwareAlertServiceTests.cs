@@ -43,30 +43,30 @@ public sealed class HardwareAlertServiceTests : IDisposable
     public void LowerReadingResetsCounterAndZeroGpuReadingNeverCounts()
     {
         settings.Current.GpuTemperatureAlert = 0;
-        var full = Calm with { MemoryLoad = 97, GpuTemperature = 0 };
+        var highMemory = Calm with { MemoryLoad = 97, GpuTemperature = 0 };
 
-        Observe(full, 4);
+        Observe(highMemory, 4);
         Observe(Calm with { GpuTemperature = 0 }, 1);
-        Observe(full, 4);
+        Observe(highMemory, 4);
         Assert.Empty(raised);
 
-        Observe(full, 1);
+        Observe(highMemory, 1);
         Assert.Equal("Memory usage reached 97%.", Assert.Single(raised).English);
     }
 
     [Fact]
     public void DisabledAlertsRaiseNothingAndResetCounters()
     {
-        var full = Calm with { MemoryLoad = 97 };
-        Observe(full, 4);
+        var highMemory = Calm with { MemoryLoad = 97 };
+        Observe(highMemory, 4);
         settings.Current.HardwareAlertsEnabled = false;
-        Observe(full, 10);
+        Observe(highMemory, 10);
         Assert.Empty(raised);
 
         settings.Current.HardwareAlertsEnabled = true;
-        Observe(full, 4);
+        Observe(highMemory, 4);
         Assert.Empty(raised);
-        Observe(full, 1);
+        Observe(highMemory, 1);
         Assert.Single(raised);
     }
 }

@@ -14,13 +14,13 @@ public sealed class SystemHealthServiceTests : IDisposable
     public async Task CapturedBaselineIsNormalizedAndLoadedBack()
     {
         Assert.Null(new SystemHealthService().LoadBaseline());
-        var odd = Calm with
+        var outOfRange = Calm with
         {
             CpuLoad = 140, GpuLoad = -3, MemoryLoad = double.NaN, CpuTemperature = double.NaN,
             GpuTemperature = double.PositiveInfinity, DownloadMbps = -5, UploadMbps = double.NaN, ProcessCount = -1
         };
 
-        var result = await new SystemHealthService().CaptureSafeAsync(odd);
+        var result = await new SystemHealthService().CaptureSafeAsync(outOfRange);
         var loaded = new SystemHealthService().LoadBaseline();
 
         Assert.True(result.UsedFallback);
